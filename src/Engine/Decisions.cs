@@ -45,7 +45,7 @@ namespace QuestMod.Quests.Engine
         internal readonly List<string> Log = new List<string>();
 
         internal static Outcome Deny(string reason) { return new Outcome { Ok = false, Denied = reason }; }
-        internal void Say(string kind, string questId, string text)
+        internal void Say(string kind, string questId, string text = null)
         { Notices.Add(new Notice { Kind = kind, QuestId = questId ?? "", Text = text ?? "" }); }
 
         internal void Merge(Outcome other)

@@ -187,26 +187,26 @@ namespace QuestMod.Quests.Engine
         }
 
         /// <summary>
-        /// The journal language goes through QuestText.Say and English through QText.En, with the
+        /// The journal language goes through Quests.QuestText.Say and English through QText.En, with the
         /// same key and words.
         /// </summary>
         private static string Say(string key, bool english, params object[] words)
         {
-            if (!english) return QuestText.Say(key, words);
+            if (!english) return Quests.QuestText.Say(key, words);
             return QText.En(key, words);
         }
 
         /// <summary>
-        /// QuestText.Duration follows the shared EnglishOnly flag. The flag is set for the call and
+        /// Quests.QuestText.Duration follows the shared EnglishOnly flag. The flag is set for the call and
         /// restored in finally, even if the call throws.
         /// </summary>
         private static string Duration(int seconds, bool english)
         {
-            if (!english) return QuestText.Duration(seconds);
-            bool was = QuestText.EnglishOnly;
-            QuestText.EnglishOnly = true;
-            try { return QuestText.Duration(seconds); }
-            finally { QuestText.EnglishOnly = was; }
+            if (!english) return Quests.QuestText.Duration(seconds);
+            bool was = Quests.QuestText.EnglishOnly;
+            Quests.QuestText.EnglishOnly = true;
+            try { return Quests.QuestText.Duration(seconds); }
+            finally { Quests.QuestText.EnglishOnly = was; }
         }
 
         /// <summary>
@@ -334,31 +334,31 @@ namespace QuestMod.Quests.Engine
             switch (n.Kind)
             {
                 case "accepted":
-                    if (q != null && q.Credit.Length > 0) return QuestText.Say("qst_eng_n_accepted_by", title, q.Credit);
-                    return QuestText.Say("qst_eng_n_accepted", title);
+                    if (q != null && q.Credit.Length > 0) return Quests.QuestText.Say("qst_eng_n_accepted_by", title, q.Credit);
+                    return Quests.QuestText.Say("qst_eng_n_accepted", title);
 
                 case "progress":
                     ClientObjective o = q != null ? q.FindObjective(n.ObjectiveId) : null;
                     // A missing quest or objective falls back to the raw objective id as the
                     // label.
                     string label = o != null ? ApiJson.Label(o, lab) : n.ObjectiveId;
-                    return QuestText.Say("qst_eng_n_progress", label, n.Have, n.Need);
+                    return Quests.QuestText.Say("qst_eng_n_progress", label, n.Have, n.Need);
 
                 case "ready":
                     // Auto-completing quests say done. Otherwise the notice names the turn-in
                     // person when the quest has one.
-                    if (q != null && q.AutoComplete) return QuestText.Say("qst_eng_n_done", title);
-                    if (q != null && !string.IsNullOrEmpty(q.TurnInName)) return QuestText.Say("qst_eng_n_ready_to", title, q.TurnInName);
-                    return QuestText.Say("qst_eng_n_ready", title);
+                    if (q != null && q.AutoComplete) return Quests.QuestText.Say("qst_eng_n_done", title);
+                    if (q != null && !string.IsNullOrEmpty(q.TurnInName)) return Quests.QuestText.Say("qst_eng_n_ready_to", title, q.TurnInName);
+                    return Quests.QuestText.Say("qst_eng_n_ready", title);
 
                 case "completed":
-                    return QuestText.Say("qst_eng_n_completed", title);
+                    return Quests.QuestText.Say("qst_eng_n_completed", title);
 
                 case "failed":
-                    return QuestText.Say("qst_eng_n_failed", title);
+                    return Quests.QuestText.Say("qst_eng_n_failed", title);
 
                 case "abandoned":
-                    return QuestText.Say("qst_eng_n_abandoned", title);
+                    return Quests.QuestText.Say("qst_eng_n_abandoned", title);
 
                 default:
                     // Null text becomes "", and text that is not a token is returned unchanged.

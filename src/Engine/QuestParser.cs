@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using QuestMod.Json;
 
 namespace QuestMod.Quests.Engine
 {

@@ -31,5 +31,51 @@ namespace QuestMod.Quests.Engine
                     return;
             }
         }
+
+        // Every quest this requirement or any nested one names, each with this node's position.
+        internal void CollectQuestReferences(List<KeyValuePair<string, SourcePos>> into)
+        {
+            switch (Kind)
+            {
+                case RequirementKind.Completed: case RequirementKind.NotCompleted:
+                case RequirementKind.Active: case RequirementKind.NotActive:
+                case RequirementKind.OnCooldown: case RequirementKind.NotOnCooldown:
+                case RequirementKind.ObjectivesDone: case RequirementKind.NotObjectivesDone:
+                    foreach (var n in Names) into.Add(new KeyValuePair<string, SourcePos>(n, Pos));
+                    return;
+            }
+            foreach (var c in Children) c.CollectQuestReferences(into);
+        }
+
+        // Skills named by skill, skill_below and title, at any depth.
+        internal void CollectSkills(List<string> into)
+        {
+            if (Kind == RequirementKind.Skill || Kind == RequirementKind.SkillBelow || Kind == RequirementKind.Title)
+                foreach (var l in Levels) into.Add(l.Key);
+            foreach (var c in Children) c.CollectSkills(into);
+        }
+
+        // Items named by has_item and no_item, at any depth.
+        internal void CollectItems(List<string> into)
+        {
+            if (Kind == RequirementKind.HasItem || Kind == RequirementKind.NoItem)
+                foreach (var l in Levels) into.Add(l.Key);
+            foreach (var c in Children) c.CollectItems(into);
+        }
+
+        // True when this or a nested requirement rests on what the player's game reports: skills,
+        // player keys or items.
+        internal bool UsesClientFacts()
+        {
+            switch (Kind)
+            {
+                case RequirementKind.Skill: case RequirementKind.SkillBelow:
+                case RequirementKind.PlayerKey: case RequirementKind.NoPlayerKey:
+                case RequirementKind.HasItem: case RequirementKind.NoItem:
+                    return true;
+            }
+            foreach (var c in Children) if (c.UsesClientFacts()) return true;
+            return false;
+        }
     }
 }
