@@ -17,7 +17,7 @@ namespace QuestMod.Quests.Engine
     /// The quests a peer may read, in the same form on every machine. A
     /// revision - a hash of that same text - says whether a peer's copy is
     /// current.
-    internal sealed class ClientCatalog
+    internal sealed partial class ClientCatalog
     {
         /// <summary>
         /// Parse gives up when the payload's "v" differs from this, so a change here makes older
