@@ -10,6 +10,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
-        private void Write(string level, object data) { Console.WriteLine("[" + level + ": " + SourceName + "] " + data); }
+        private void Write(string level, object data) { System.Console.WriteLine("[" + level + ": " + SourceName + "] " + data); }
     }
 }
