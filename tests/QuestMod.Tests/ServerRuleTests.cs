@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using System.Linq;
+using QuestMod.Quests.Engine;
+using QuestMod.Quests.Server;
+using Xunit;
+
+namespace QuestMod.Tests
+{
+    public class ServerRuleTests
+    {
+        sealed class World : IKillWorld
+        {
+            public readonly Dictionary<string, CreatureView> Creatures = new Dictionary<string, CreatureView>();
+            public readonly List<PlayerView> Players = new List<PlayerView>();
+            public CreatureView Look(long zdoUser, uint zdoId) => Creatures.TryGetValue(KillRules.KeyOf(zdoUser, zdoId), out var c) ? c : null;
+            public IEnumerable<PlayerView> Online() => Players;
+            public PlayerView Player(string key) => Players.FirstOrDefault(p => p.Key == key);
+        }
+
+        [Fact]
+        public void A_creature_seen_dying_credits_the_player_near_it_once_and_a_false_report_is_refused()
+        {
+            var world = new World();
+            world.Players.Add(new PlayerView { Key = "p1", Name = "Ann", Peer = 5, At = new Position(10, 0, 0) });
+            world.Players.Add(new PlayerView { Key = "far", Name = "Bo", Peer = 6, At = new Position(5000, 0, 0) });
+            double now = 100;
+            var kills = new KillRegistry(world, () => now);
+            var report = new KillReport { Prefab = "Boar", ZdoUser = 1, ZdoId = 2 };
+
+            world.Creatures["1:2"] = new CreatureView { Prefab = "Boar", Site = new Position(0, 0, 0), Attackers = { "p1" } };
+            Assert.Equal(KillStatus.Waiting, kills.Report("p1", report).Status);
+            Assert.Equal(KillStatus.Refused, kills.Report("p1", report).Status);
+            Assert.Equal(KillStatus.Refused, kills.Report("p1", new KillReport { Prefab = "Neck", ZdoUser = 1, ZdoId = 2 }).Status);
+
+            world.Creatures["1:2"].Gone = true; world.Creatures["1:2"].GoneAt = 101;
+            now = 102;
+            var credits = kills.Tick().Credits;
+            Assert.Equal(new[] { "p1" }, credits.Select(c => c.Player));
+        }
+
+        [Fact]
+        public void The_set_file_reads_its_sets_and_reports_each_mistake()
+        {
+            var file = SetFile.Parse("{\"format\":1,\"sets\":[{\"set\":\"set01\",\"town\":\"harbourtown\"}," +
+                                     "{\"set\":\"set02\",\"area\":{\"x\":1,\"z\":2,\"radius\":-5}},{\"set\":\"set03\",\"colour\":\"red\"}]}", "quest-sets.json");
+            Assert.Contains(file.Entries, e => e.Set == "set01" && e.Towns.Contains("harbourtown"));
+            Assert.Contains(file.Messages, m => m.Contains("radius"));
+            Assert.Contains(file.Messages, m => m.Contains("colour"));
+            Assert.NotEmpty(SetFile.Parse("{\"sets\": [", "quest-sets.json").Messages);
+        }
+
+        [Fact]
+        public void A_giver_is_in_reach_only_near_and_at_a_known_place()
+        {
+            Assert.Equal(ReachVerdict.Ok, GiverReach.Check(new Position(0, 0, 0), new Position(6, 50, 0), 8));
+            Assert.Equal(ReachVerdict.TooFar, GiverReach.Check(new Position(0, 0, 0), new Position(6, 0, 8), 8));
+            Assert.Equal(ReachVerdict.GiverPlaceUnknown, GiverReach.Check(new Position(0, 0, 0), null, 8));
+        }
+    }
+}
