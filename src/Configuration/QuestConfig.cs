@@ -3,6 +3,7 @@
  * where it needs it, and treats an entry that is still null, before Bind, as its own default.
  */
 using BepInEx.Configuration;
+using QuestMod.Quests.Server;
 using UnityEngine;
 
 namespace QuestMod.Configuration
@@ -12,6 +13,7 @@ namespace QuestMod.Configuration
         internal const string Quests = "1 - Quests", Windows = "2 - Quest Windows", Pinned = "3 - Pinned Quests",
                               Outside = "4 - Outside Quests", Treasure = "5 - Treasure Maps";
 
+        internal static ConfigEntry<QuestBookMode> QuestBook;
         internal static ConfigEntry<bool> TestQuests;
         internal static ConfigEntry<float> GiverRange;
         internal static ConfigEntry<float> KillRange;
@@ -36,6 +38,7 @@ namespace QuestMod.Configuration
 
         internal static void Bind(ConfigFile config)
         {
+            QuestBook = config.Bind(Quests, "Quest Book", QuestBookMode.Files, "Which quests the server serves: Files (the world's quest files), Test (the built-in test quests) or Off.");
             TestQuests = config.Bind(Quests, "Test Quests", false, "The server serves the built-in test quests (quest_test talk / advance). For testing only.");
             GiverRange = config.Bind(Quests, "Giver Range", 8f, "How near, in metres, a player must stand to talk to a quest giver (3 to 30).");
             KillRange = config.Bind(Quests, "Kill Range", 100f, "How near, in metres, a player must be to a creature's death to get the kill.");

@@ -95,7 +95,7 @@ internal static class GiverMarks
         {
             if (!def.Enabled || catalog.Find(def.Id) != def) continue; // first enabled wins
             // Only quests the player could start right now count toward Offer marks.
-            if (Eligibility.Check(catalog, def, c, facts, now).State == EligibilityState.Available)
+            if (Eligibility.Check(catalog, def, c, facts, now).State == OfferState.Offer)
                 available.Add(def);
         }
         // Chain offers waiting at a named giver whose quest is available.
@@ -106,7 +106,7 @@ internal static class GiverMarks
             // A chain offer with no named giver could match no npc, so it is skipped before the
             // eligibility check.
             if (def == null || !def.Enabled || string.IsNullOrEmpty(off.AtGiver)) continue;
-            if (Eligibility.Check(catalog, def, c, facts, now).State == EligibilityState.Available)
+            if (Eligibility.Check(catalog, def, c, facts, now).State == OfferState.Offer)
                 chained.Add(off);
         }
 

@@ -439,7 +439,7 @@ namespace QuestMod.Quests.Server
 
                 // The request is decoded and answered by the channel against the current book,
                 // which may be null.
-                var reply = Channel.Handle(_book, key, new ZPackageWire(pkg), pkg.Size(), markKnown: true);
+                var reply = Channel.Handle(_book, key, new ZPackageWire(pkg), pkg.Size(), counted: true);
                 switch (reply.Status)
                 {
                     case RequestStatus.OverBudget:
@@ -520,9 +520,9 @@ namespace QuestMod.Quests.Server
             if (!IsServer || pkg == null) return;
             var key = LocalKey();
             if (key == null) return;
-            // This is the same channel decoding that peer requests use, but with markKnown false,
+            // This is the same channel decoding that peer requests use, but with counted false (not charged to the budget),
             // and no reply goes over the network.
-            var reply = Channel.Handle(_book, key, new ZPackageWire(pkg), pkg.Size(), markKnown: false);
+            var reply = Channel.Handle(_book, key, new ZPackageWire(pkg), pkg.Size(), counted: false);
             // Only Handled replies produce anything for the host's client; everything else is
             // dropped without a log line.
             if (reply.Status != RequestStatus.Handled) return;

@@ -8,6 +8,15 @@ using System;
 using System.Collections.Generic;
 namespace QuestMod.Quests.Treasure
 {
+    /// <summary>What a treasure request asks of the server; the byte after the (2, 20) header.</summary>
+    internal enum TreasureOp : byte { Read = 1, Blow = 2, Open = 3 }
+
+    /// <summary>How the client shows a treasure note; the byte after the (2, 21) header, 1 to 4.</summary>
+    internal enum TreasureShow : byte { Spot = 1, Notice = 2, Center = 3, Spent = 4 }
+
+    /// <summary>Why a tried spot was turned down; SpotResult counts each by its integer.</summary>
+    internal enum SpotReject { NearStart, WrongBiome, BoundaryRisk, TooWet, TooSteep, NearBuilding, NearLocation, TooClose }
+
     /* The shapes treasure maps move between. */
 
     internal struct SpotPoint

@@ -16,6 +16,8 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject?.transform;
+        public T GetComponent<T>() where T : Component => gameObject?.GetComponent<T>();
     }
 
     public class Behaviour : Component
@@ -31,7 +33,9 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
-        public GameObject(string name) { this.name = name; }
+        public GameObject(string name) { this.name = name; transform = new Transform { gameObject = this }; }
+
+        public Transform transform { get; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
