@@ -19,6 +19,19 @@ internal static class QuestPacks
     internal static IQuestPack Current = NoPack.Instance;
 }
 
+/// <summary>
+/// What the quest module needs done to an inventory: count an item, take what a step asks for
+/// (only when every take and every possible reward fits), apply a grant once, and tell whether a
+/// grant was applied.
+/// </summary>
+internal interface IQuestPack
+{
+    int Count(string prefab, int quality, bool exact);
+    bool TryTake(IList<GrantLine> takes, IList<GrantLine> mayGive, out string reason);
+    bool Apply(Grant grant, out string reason);
+    bool WasApplied(string grantId);
+}
+
 /// <summary>A game with no content pack: nothing to count, nothing to apply.</summary>
 internal sealed class NoPack : IQuestPack
 {

@@ -4,6 +4,10 @@
  * have changed. Toggle and Prune change the set and save straight away, and Reset clears it so
  * that the next Sync reloads.
  */
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace QuestMod.Quests
@@ -85,6 +89,54 @@ namespace QuestMod.Quests
                 Plugin.Log?.LogWarning("quests: could not save the pinned quests (non-fatal, they stay pinned "
                     + "until you leave). Reason: " + e.Message);
             }
+        }
+    }
+
+    // The ids a player has pinned: at most MaxPins, each a non-empty id of at most MaxIdLength
+    // characters, written as a sorted JSON array; anything else read back counts as nothing pinned.
+    internal sealed class PinSet
+    {
+        public const int MaxPins = 64;
+        public const int MaxIdLength = Server.QuestRules.MaxIdLength;
+
+        private readonly HashSet<string> _ids = new HashSet<string>(System.StringComparer.Ordinal);
+
+        public int Count { get { return _ids.Count; } }
+
+        public bool Contains(string questId) { return questId != null && _ids.Contains(questId); }
+
+        // Pins or unpins; returns whether the id is pinned now. A bad id or a full set changes nothing.
+        public bool Toggle(string questId)
+        {
+            if (string.IsNullOrEmpty(questId) || questId.Length > MaxIdLength) return false;
+            if (_ids.Remove(questId)) return false;
+            if (_ids.Count >= MaxPins) return false;
+            _ids.Add(questId);
+            return true;
+        }
+
+        // Keeps only the ids in held; returns how many were dropped.
+        public int Prune(IEnumerable<string> held)
+        {
+            var keep = new HashSet<string>(held ?? Enumerable.Empty<string>(), System.StringComparer.Ordinal);
+            return _ids.RemoveWhere(id => !keep.Contains(id));
+        }
+
+        public string Serialize()
+        {
+            return JsonConvert.SerializeObject(_ids.OrderBy(id => id, System.StringComparer.Ordinal).ToList());
+        }
+
+        public static PinSet Parse(string raw)
+        {
+            var set = new PinSet();
+            JArray list;
+            try { list = JToken.Parse(raw ?? "") as JArray; }
+            catch (JsonException) { return set; }
+            if (list == null) return set;
+            foreach (JToken t in list)
+                if (t.Type == JTokenType.String && !set.Contains((string)t)) set.Toggle((string)t);
+            return set;
         }
     }
 }

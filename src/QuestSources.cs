@@ -110,3 +110,37 @@ internal static class QuestSources
         return string.Join("; ", parts);
     }
 }
+
+/// <summary>
+/// One source of quest data for the windows and the console: its state, its journal and dialog
+/// documents, the player's requests, and the events the windows follow (ServerQuestSource is the
+/// server's).
+/// </summary>
+internal interface IQuestSource
+{
+    string Name { get; }
+    bool Available { get; }
+    string Problem { get; }
+    bool Ready { get; }
+    string JournalJson();
+    string DialogJson();
+    bool OpenDialog(string giverId);
+    bool CloseDialog();
+    bool Accept(string questId);
+    bool Decline(string questId);
+    bool Abandon(string questId);
+    bool TurnIn(string questId, int rewardChoice);
+    bool Track(string questId, bool on);
+    bool TestAdvance();
+    bool Acquire();
+    void Release();
+    string HeldBy { get; }
+    bool SourceJournalKeyPressed();
+    string SourceJournalKeyText();
+    event Action Changed;
+    event Action<string> DialogChanged;
+    event Action JournalRequested;
+    void Tick();
+    void Reset();
+    string Describe();
+}

@@ -9,6 +9,9 @@ using QuestMod.Quests.Engine;
 
 namespace QuestMod.Quests.Client
 {
+    /// <summary>What Once did with a grant: applied it now, found it applied before, or could not apply it now.</summary>
+    internal enum GrantResult { Applied, Repeat, NotNow }
+
     internal static class PackGrants
     {
         /// <summary>

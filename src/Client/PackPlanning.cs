@@ -12,6 +12,16 @@ using QuestMod.Quests.Engine;
 
 namespace QuestMod.Quests.Client
 {
+    /// <summary>Why a plan can't be carried out: nothing, an item that is missing, or no room.</summary>
+    internal enum PackProblem { None, Missing, NoRoom }
+
+    /// <summary>One planned removal: how many to take from the stack at this index of the planned list.</summary>
+    internal sealed class PackRemoval
+    {
+        internal int Index;
+        internal int Amount;
+    }
+
     /// <summary>A planned change to the pack: a named reason when there is one, and these changes to
     ///  apply, nothing else, when there is not.</summary>
     internal sealed class PackPlan

@@ -44,4 +44,22 @@ namespace QuestMod.Quests.Treasure
             get { return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f; }
         }
     }
+
+    /// <summary>
+    /// The ground as the game has it now, where the zone system can read it.
+    /// </summary>
+    internal sealed class LiveGround
+    {
+        /// <summary>The live ground height at a point, null where it can't be read.</summary>
+        internal float? TryHeightAt(float x, float z)
+        {
+            return ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z), out float height) ? height : (float?)null;
+        }
+
+        /// <summary>The live height when it is sane, else the generated one.</summary>
+        internal float HeightAt(float x, float z, float generated)
+        {
+            return TreasureGround.Pick(generated, TryHeightAt(x, z));
+        }
+    }
 }

@@ -71,6 +71,15 @@ namespace QuestMod.Quests.Treasure
         internal ulong Seed;
     }
 
+    /// <summary>How a map issue ended.</summary>
+    internal enum IssueStatus { Ok, Off, NoHolder, Capped, NoSpot }
+
+    /// <summary>What a blow at a map's spot did.</summary>
+    internal enum BlowStatus { Refused, Ignored, Reset, Started, Progress, Done }
+
+    /// <summary>How opening a chest ended.</summary>
+    internal enum OpenStatus { Refused, NotDelivered, Ok }
+
     /// <summary>What <see cref="TreasureEngine.IssueMap"/> answered, and the map if one was issued.</summary>
     internal sealed class IssueResult
     {

@@ -354,7 +354,7 @@ namespace QuestMod.Quests.Treasure
             BlowResult result = book.Blow(player, who != null ? who.Name : null, r.X, r.Z);
             switch (result.Status)
             {
-                case BlowStatus.Begun:
+                case BlowStatus.Started:
                     Send(player, new TreasureNote { Show = TreasureShow.Notice, Key = result.Key });
                     break;
 
@@ -414,7 +414,7 @@ namespace QuestMod.Quests.Treasure
             // The book is given a callback that hands the loot to this player through the quest
             // book, tagged with the chest id.
             OpenResult result = book.Open(player, r.ChestId, loot => GrantLoot(player, r.ChestId, loot));
-            if (result.Status == OpenStatus.Done)
+            if (result.Status == OpenStatus.Ok)
             {
                 Send(player, new TreasureNote { Show = TreasureShow.Notice, Key = result.Key });
                 // A non-null Chain means the open also produced a new map, which is announced as a
@@ -642,7 +642,7 @@ namespace QuestMod.Quests.Treasure
                 return "no connected player is called '" + name + "'";
             }
             IssueResult issued = _book.IssueMap(owner.Key, level, true);
-            if (issued.Status != IssueStatus.Issued)
+            if (issued.Status != IssueStatus.Ok)
             {
                 return "no map made: " + issued.Status + (issued.Search != null
                            ? " (" + issued.Search.Describe(level) + ")"

@@ -17,6 +17,26 @@ namespace QuestMod.Quests.Treasure
     /// <summary>Why a tried spot was turned down; SpotResult counts each by its integer.</summary>
     internal enum SpotReject { NearStart, WrongBiome, BoundaryRisk, TooWet, TooSteep, NearBuilding, NearLocation, TooClose }
 
+    /// <summary>The terrain questions the spot search asks (GameTerrain answers them from the game).</summary>
+    internal interface ISpotTerrain
+    {
+        string BiomeAt(float x, float z);
+        float HeightAt(float x, float z);
+        float WaterLevel { get; }
+    }
+
+    /// <summary>The world as the treasure book sees it (GameTreasureWorld is the game's).</summary>
+    internal interface ITreasureWorld
+    {
+        SpotResult FindSpot(int level, ulong seed, IList<SpotPoint> inUse);
+        Engine.Position? PlayerAt(string key);
+        bool ItemExists(string prefab);
+        int TierOfUnknown(string prefab, Engine.Position site, out bool boss);
+        bool RaiseChest(ChestRecord chest, int guardians);
+        void RemoveChest(ChestRecord chest);
+        bool GuardiansAlive(string chestId);
+    }
+
     /* The shapes treasure maps move between. */
 
     internal struct SpotPoint

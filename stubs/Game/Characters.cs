@@ -1,5 +1,5 @@
-// Stand-in for the game's creatures, player and prefab lists (Character, Humanoid, Player, ItemDrop,
-// Piece, Pickable, ObjectDB), which can't be had here: plain objects that keep what is set on them.
+// Stand-in for the game's creatures, player and prefab lists (Character, Humanoid, Player, Piece,
+// Pickable, ObjectDB, MonsterAI...), which can't be had here: plain objects that keep what is set on them.
 // A Character's OnDeath is where the game's death handling runs; it destroys the creature's ZDO.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,6 +7,11 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, Undefined }
+
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public float m_health = 10f;
     public int m_level = 1;
     public bool m_tamed;
     public virtual bool IsPlayer() => false;
@@ -23,24 +28,51 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
+    protected readonly Inventory m_inventory = new Inventory();
+    public ItemDrop.ItemData RightItem { get; set; }
+    public Inventory GetInventory() => m_inventory;
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { item.m_equipped = false; if (RightItem == item) RightItem = null; }
+
+    /// <summary>The game uses an item here; mods hang on it to give items their own use.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) => false;
 }
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public GameObject m_hovering;
+    private readonly Skills m_skills = new Skills();
+    public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+    public GameObject GetHoverObject() => m_hovering;
     public string m_name = "";
     public long m_playerID;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
     public long GetPlayerID() => m_playerID;
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => MessageHud.instance?.ShowMessage(type, msg);
     public ZDOID GetZDOID() { ZNetView nview = GetComponent<ZNetView>(); return nview != null && nview.IsValid() ? nview.GetZDO().m_uid : ZDOID.None; }
 }
 
-public class ItemDrop : MonoBehaviour
+public class Piece : MonoBehaviour
 {
 }
 
-public class Piece : MonoBehaviour
+public class WearNTear : MonoBehaviour
+{
+}
+
+public class RandomSpawn : MonoBehaviour
+{
+}
+
+public class Beacon : MonoBehaviour
+{
+}
+
+public class MonsterAI : MonoBehaviour
 {
 }
 
@@ -55,6 +87,11 @@ public class ObjectDB : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { instance = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); }
+
+    public void UpdateRegisters() { }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p.name == name);
 }

@@ -75,6 +75,7 @@ public class World
     public string m_name = "";
     public string m_worldName = "";
     public long m_uid;
+    public int m_seed;
 }
 
 public class ZNet : MonoBehaviour
@@ -116,6 +117,11 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => _uid;
+    public DateTime GetTime() => DateTime.UtcNow;
+    public double GetTimeSeconds() => (GetTime() - DateTime.UnixEpoch).TotalSeconds;
+
+    /// <summary>A console line sent to the server, run there by its console.</summary>
+    public void RemoteCommand(string command) => global::Console.instance?.TryRunCommand(command);
     public bool IsServer() => _server;
     public bool IsDedicated() => _dedicated;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(_peers);
@@ -168,7 +174,8 @@ public struct ZDOID : IEquatable<ZDOID>
 
 public static class ZDOVars
 {
-    public const string s_playerID = "playerID", s_playerName = "playerName", s_level = "level", s_attackers = "attackers";
+    public const string s_playerID = "playerID", s_playerName = "playerName", s_level = "level", s_attackers = "attackers",
+        s_addedDefaultItems = "addedDefaultItems", s_creator = "creator";
 }
 
 public class ZDO
@@ -178,6 +185,9 @@ public class ZDO
     public int m_prefab;
     public long m_owner;
     public Vector3 m_position;
+    public Quaternion m_rotation = Quaternion.identity;
+    public ObjectType Type;
+    public bool Persistent, Distant;
     internal bool m_valid = true;
 
     public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
@@ -186,19 +196,21 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
+    public void SetRotation(Quaternion r) => m_rotation = r;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public void Set(string name, object value) => _values[name] = value;
-    public long GetLong(string name, long def = 0) => _values.TryGetValue(name, out object v) ? (long)v : def;
-    public int GetInt(string name, int def = 0) => _values.TryGetValue(name, out object v) ? (int)v : def;
-    public bool GetBool(string name, bool def = false) => _values.TryGetValue(name, out object v) ? (bool)v : def;
-    public string GetString(string name, string def = "") => _values.TryGetValue(name, out object v) ? (string)v : def;
+    public long GetLong(string name, long def = 0) => _values.TryGetValue(name, out object v) ? Convert.ToInt64(v) : def;
+    public int GetInt(string name, int def = 0) => _values.TryGetValue(name, out object v) ? Convert.ToInt32(v) : def;
+    public bool GetBool(string name, bool def = false) => _values.TryGetValue(name, out object v) ? Convert.ToBoolean(v) : def;
+    public string GetString(string name, string def = "") => _values.TryGetValue(name, out object v) ? Convert.ToString(v) : def;
 }
 
 public class ZDOMan
 {
     public static ZDOMan instance;
-    private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
+    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint _next;
     public Action<ZDO> m_onZDODestroyed;
 
@@ -207,15 +219,17 @@ public class ZDOMan
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         var zdo = new ZDO { m_uid = new ZDOID(GetSessionID(), ++_next), m_position = position, m_prefab = prefabHash, m_owner = GetSessionID() };
-        _objects[zdo.m_uid] = zdo;
+        m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => _objects.TryGetValue(id, out ZDO z) ? z : null;
+    public void SetDirtySector(ZDO zdo) { }
+
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
     public void DestroyZDO(ZDO zdo)
     {
-        if (!_objects.Remove(zdo.m_uid)) return;
+        if (!m_objectsByID.Remove(zdo.m_uid)) return;
         m_onZDODestroyed?.Invoke(zdo);
         zdo.m_valid = false;
     }
@@ -224,6 +238,7 @@ public class ZDOMan
 public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
+    public ZDO.ObjectType m_type;
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == ZNet.GetUID();
@@ -233,11 +248,17 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject p in m_prefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+    }
 
-    public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p.name.GetStableHashCode() == hash);
+    public bool HasPrefab(int hash) => m_namedPrefabs.ContainsKey(hash);
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) ? p : null;
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
 }
 

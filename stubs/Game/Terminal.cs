@@ -25,7 +25,7 @@ public class Terminal
 
     public sealed class ConsoleCommand
     {
-        public ConsoleCommand(string command, string description, Action<ConsoleEventArgs> action)
+        public ConsoleCommand(string command, string description, Action<ConsoleEventArgs> action, bool onlyServer = false)
         {
             Command = command; Description = description; Action = action;
             Commands[command] = this;

@@ -1,9 +1,10 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, MonoBehaviour,
-// Application), which can't be had here: a GameObject holds its components, AddComponent runs the
+// Application, Debug), which can't be had here: a GameObject holds its components, AddComponent runs the
 // new component's Awake, and SendMessage runs a named method on every component, as the engine's
 // frame loop does with Update and OnGUI.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -11,6 +12,31 @@ namespace UnityEngine
     public class Object
     {
         public string name = "";
+
+        /// <summary>A copy of a GameObject with a copy of each of its components, as the engine makes.</summary>
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
+        {
+            var copy = new GameObject(original.name + "(Clone)");
+            foreach (Component c in original.Components)
+            {
+                if (c is Transform) continue;
+                var clone = (Component)c.MemberwiseClone();
+                clone.gameObject = copy;
+                copy.Components.Add(clone);
+            }
+            return copy;
+        }
+
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject copy = Instantiate(original, null, false);
+            copy.transform.position = position; copy.transform.rotation = rotation;
+            return copy;
+        }
+
+        public static void DontDestroyOnLoad(Object target) { }
+        public static void DestroyImmediate(Object target) { if (target is Component c) c.gameObject?.Components.Remove(c); }
+        public static void Destroy(Object target) => DestroyImmediate(target);
     }
 
     public class Component : Object
@@ -31,11 +57,13 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        private readonly List<Component> _components = new List<Component>();
+        internal readonly List<Component> Components = new List<Component>();
 
         public GameObject(string name) { this.name = name; transform = new Transform { gameObject = this }; }
 
         public Transform transform { get; }
+        public bool activeSelf { get; private set; } = true;
+        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -43,20 +71,23 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            _components.Add(c);
+            Components.Add(c);
             Run(c, "Awake");
             return c;
         }
 
         public T GetComponent<T>() where T : Component
         {
-            foreach (Component c in _components) if (c is T t) return t;
+            foreach (Component c in Components) if (c is T t) return t;
             return null;
         }
 
+        public T GetComponentInChildren<T>(bool includeInactive) where T : Component => GetComponent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component => Components.OfType<T>().ToArray();
+
         public void SendMessage(string methodName)
         {
-            foreach (Component c in _components.ToArray())
+            foreach (Component c in Components.ToArray())
                 if (!(c is Behaviour b) || b.enabled) Run(c, methodName);
         }
 
@@ -67,6 +98,13 @@ namespace UnityEngine
             try { m.Invoke(c, null); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => System.Console.WriteLine(message);
+        public static void LogWarning(object message) => System.Console.WriteLine(message);
+        public static void LogError(object message) => System.Console.Error.WriteLine(message);
     }
 
     public static class Application

@@ -1,0 +1,30 @@
+// Stand-in for the game's HUD and text localization (Hud, Localization), which can't be had here:
+// the HUD's crosshair update is where hover text is set, and Localize replaces each $key it knows
+// with its words, leaving the others as they are.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public string m_hoverName = "";
+
+    private void Awake() { instance = this; }
+
+    /// <summary>Runs each frame with the local player; mods hang on it to show hover text.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+}
+
+public class Localization
+{
+    public static Localization instance = new Localization();
+    private readonly Dictionary<string, string> _words = new Dictionary<string, string>();
+
+    public void AddWord(string key, string text) => _words[key] = text;
+
+    public string Localize(string text)
+        => text == null ? "" : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => _words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Value);
+}
