@@ -78,5 +78,8 @@ namespace QuestMod.Configuration
             TreasurePinIcon = config.Bind(Treasure, "Pin Icon", "Hildir1", "The map pin icon that marks a treasure spot.");
             TreasureOpenMap = config.Bind(Treasure, "Open Map", true, "Reading a map opens the map at its spot.");
         }
+
+        /// <summary>Applies the shared window theme before the windows take their styles from it.</summary>
+        internal static void ApplyTheme() => SharedUI.GiltFrameTheme.Apply();
     }
 }

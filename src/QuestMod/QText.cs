@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
-namespace QuestMod
+namespace QuestMod.Quests
 {
     /// <summary>
     /// Player messages, kept apart from English hard-coded at the display. The English areas are merged into one

@@ -63,6 +63,7 @@ namespace BepInEx.Configuration
     {
         public KeyboardShortcut(KeyCode mainKey) { MainKey = mainKey; }
         public KeyCode MainKey { get; }
+        public bool IsDown() => Input.GetKeyDown(MainKey);
 
         public static KeyboardShortcut Deserialize(string text) => new KeyboardShortcut((KeyCode)Enum.Parse(typeof(KeyCode), text.Trim(), true));
         public override string ToString() => MainKey.ToString();

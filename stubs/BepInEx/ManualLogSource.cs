@@ -3,6 +3,11 @@ using System;
 
 namespace BepInEx.Logging
 {
+    public static class Logger
+    {
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    }
+
     public class ManualLogSource
     {
         public string SourceName { get; }

@@ -50,6 +50,17 @@ public class Player : Humanoid
     public string m_name = "";
     public long m_playerID;
     public override bool IsPlayer() => true;
+    public bool m_attacking, m_dodging, m_dead, m_cutscene;
+    public bool InAttack() => m_attacking;
+    public bool InDodge() => m_dodging;
+    public bool IsDead() => m_dead;
+    public bool InCutscene() => m_cutscene;
+    /// <summary>The player's own keys, as a quest reward sets and clears them.</summary>
+    public readonly HashSet<string> m_uniques = new HashSet<string>();
+    public void AddUniqueKey(string name) => m_uniques.Add(name);
+    public void RemoveUniqueKey(string name) => m_uniques.Remove(name);
+    public void UpdateKnownRecipesList() { }
+    public void UpdateAvailablePiecesList() { }
     public string GetPlayerName() => m_name;
     public long GetPlayerID() => m_playerID;
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) => MessageHud.instance?.ShowMessage(type, msg);
@@ -58,6 +69,19 @@ public class Player : Humanoid
 
 public class Piece : MonoBehaviour
 {
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+
+    public class Requirement { }
+
+    public bool m_enabled = true;
+    public string m_name = "", m_description = "", m_dlc = "";
+    public PieceCategory m_category;
+    public Requirement[] m_resources = new Requirement[0];
+    public GameObject m_craftingStation;
+    public bool m_canBeRemoved = true, m_clipGround, m_noInWater, m_groundPiece, m_allowedInDungeons;
+    public int m_comfort;
+    public GameObject m_placeEffect;
+    public Sprite m_icon;
 }
 
 public class WearNTear : MonoBehaviour
@@ -78,6 +102,12 @@ public class MonsterAI : MonoBehaviour
 
 public class Pickable : MonoBehaviour
 {
+}
+
+/// <summary>The game session: the world level that new items take.</summary>
+public class Game : MonoBehaviour
+{
+    public static int m_worldLevel;
 }
 
 public class ObjectDB : MonoBehaviour

@@ -9,13 +9,24 @@ using UnityEngine;
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public string m_hoverName = "";
+    public HudText m_hoverName = new HudText(), m_crosshair = new HudText();
+
+    public bool m_userHidden;
 
     private void Awake() { instance = this; }
+
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
     /// <summary>Runs each frame with the local player; mods hang on it to show hover text.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+}
+
+/// <summary>A line of the HUD: its text and colour.</summary>
+public class HudText
+{
+    public string text = "";
+    public Color color = Color.white;
 }
 
 public class Localization

@@ -12,6 +12,16 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>Puts the item into the world as a new object of its prefab at the position.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
+        ItemDrop drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torso, Misc, Shoulder, Utility, Tool }
@@ -21,6 +31,12 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public bool m_equipped;
+        public float m_durability = 100f;
+        public int m_worldLevel;
+
+        public float GetMaxDurability() => 100f;
+        public Sprite GetIcon() => null;
+        public ItemData Clone() { var copy = (ItemData)MemberwiseClone(); return copy; }
 
         public class SharedData
         {
@@ -30,6 +46,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public bool m_teleportable = true, m_questItem, m_useDurability;
             public Skills.SkillType m_skillType;
+            public PieceTable m_buildPieces;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -41,9 +58,42 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
+    private readonly int _width = 8, _height = 4;
 
     public List<ItemDrop.ItemData> GetAllItems() => _items;
     public void AddItem(ItemDrop.ItemData item) => _items.Add(item);
+    public int GetWidth() => _width;
+    public int GetHeight() => _height;
+    public bool ContainsItem(ItemDrop.ItemData item) => _items.Contains(item);
+
+    /// <summary>Adds the amount of the named item, filling its stacks first, then empty slots; null when it does not all fit or the item is unknown.</summary>
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool notify)
+    {
+        ItemDrop drop = ObjectDB.instance?.GetItemPrefab(name)?.GetComponent<ItemDrop>();
+        if (drop == null) return null;
+        int max = Math.Max(1, drop.m_itemData.m_shared.m_maxStackSize), room = 0;
+        List<ItemDrop.ItemData> same = _items.FindAll(i => i.m_shared.m_name == drop.m_itemData.m_shared.m_name && i.m_quality == quality);
+        foreach (ItemDrop.ItemData i in same) room += max - i.m_stack;
+        room += (_width * _height - _items.Count) * max;
+        if (room < stack) return null;
+        ItemDrop.ItemData last = null;
+        foreach (ItemDrop.ItemData i in same)
+        {
+            int put = Math.Min(stack, max - i.m_stack);
+            i.m_stack += put; stack -= put;
+            if (put > 0) last = i;
+        }
+        for (; stack > 0; stack -= max)
+        {
+            last = drop.m_itemData.Clone();
+            last.m_dropPrefab = drop.gameObject;
+            last.m_stack = Math.Min(stack, max);
+            last.m_quality = quality;
+            last.m_worldLevel = Game.m_worldLevel;
+            _items.Add(last);
+        }
+        return last;
+    }
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
@@ -97,6 +147,11 @@ public class Minimap : MonoBehaviour
     public Vector3 m_shownPoint;
 
     private void Awake() { instance = this; }
+
+    public enum MapMode { None, Small, Large }
+    public MapMode m_mode = MapMode.Small;
+
+    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
     {

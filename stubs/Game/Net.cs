@@ -126,6 +126,10 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => _dedicated;
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(_peers);
     public ZNetPeer GetServerPeer() => _serverPeer;
+    public ZRpc GetServerRPC() => _serverPeer?.m_rpc;
+    /// <summary>The host names of the server's admins, one per line of the world's adminlist.txt.</summary>
+    public readonly List<string> m_adminList = new List<string>();
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public ZNetPeer GetPeer(ZRpc rpc) => _peers.Find(p => p.m_rpc == rpc);
     public ZNetPeer GetPeer(long uid) => _peers.Find(p => p.m_uid == uid);
 
@@ -216,14 +220,40 @@ public class ZDOMan
 
     public static long GetSessionID() => ZNet.GetUID();
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(new ZDOID(GetSessionID(), ++_next), position, prefabHash);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO { m_uid = new ZDOID(GetSessionID(), ++_next), m_position = position, m_prefab = prefabHash, m_owner = GetSessionID() };
+        var zdo = new ZDO { m_uid = uid, m_position = position, m_prefab = prefabHash, m_owner = uid.UserID };
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
 
+    /// <summary>A peer's objects arriving: a count, then each one's owner, id, position and prefab; the unknown ones are created.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var uid = new ZDOID(pkg.ReadLong(), (uint)pkg.ReadInt());
+            var position = new Vector3(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
+            int prefab = pkg.ReadInt();
+            if (!m_objectsByID.ContainsKey(uid)) CreateNewZDO(uid, position, prefab);
+        }
+    }
+
     public void SetDirtySector(ZDO zdo) { }
+
+    /// <summary>Adds the objects of one prefab to the list, 400 per call from where the last call stopped; true once all are seen.</summary>
+    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
+    {
+        int hash = prefab.GetStableHashCode();
+        var all = new List<ZDO>(m_objectsByID.Values);
+        int end = Math.Min(all.Count, index + 400);
+        for (; index < end; index++) if (all[index].m_prefab == hash) zdos.Add(all[index]);
+        return index >= all.Count;
+    }
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
@@ -239,6 +269,7 @@ public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
     public ZDO.ObjectType m_type;
+    public bool m_persistent, m_syncInitialScale;
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == ZNet.GetUID();
@@ -251,7 +282,7 @@ public class ZNetScene : MonoBehaviour
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         foreach (GameObject p in m_prefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;

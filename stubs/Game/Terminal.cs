@@ -54,6 +54,9 @@ public class Terminal
 public class Console : Terminal
 {
     public static Console instance;
+    public bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
 
     public void Print(string text) { AddString(text); }
 }

@@ -63,6 +63,11 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
+        public int layer;
+
+        /// <summary>The component on this object or, failing that, on the nearest parent that has one.</summary>
+        public T GetComponentInParent<T>() where T : Component
+            => GetComponent<T>() ?? transform.parent?.gameObject.GetComponentInParent<T>();
         public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -98,6 +103,17 @@ namespace UnityEngine
             try { m.Invoke(c, null); }
             catch (TargetInvocationException e) { throw e.InnerException ?? e; }
         }
+    }
+
+    public static class LayerMask
+    {
+        private static readonly string[] Layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain" };
+        public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
+    }
+
+    public class BoxCollider : Component
+    {
+        public Vector3 size;
     }
 
     public static class Debug

@@ -15,6 +15,8 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
+        public float sqrMagnitude => x * x + y * y + z * z;
+        public Vector3 normalized { get { float m = (float)Math.Sqrt(sqrMagnitude); return m > 1e-5f ? this * (1f / m) : zero; } }
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
     }
 
@@ -22,6 +24,26 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public static Quaternion identity => new Quaternion { w = 1 };
+
+        /// <summary>The turn that faces the z axis along the direction, kept upright.</summary>
+        public static Quaternion LookRotation(Vector3 forward)
+        {
+            float flat = (float)Math.Sqrt(forward.x * forward.x + forward.z * forward.z);
+            return Euler((float)(-Math.Atan2(forward.y, flat) * 180 / Math.PI), (float)(Math.Atan2(forward.x, forward.z) * 180 / Math.PI), 0f);
+        }
+
+        /// <summary>The angles in degrees, each from 0 to 360, that Euler turns back into this rotation.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                double Deg(double r) => (r * 180 / Math.PI + 360) % 360;
+                double sx = 2 * (w * x - y * z);
+                return new Vector3((float)Deg(Math.Asin(Math.Max(-1, Math.Min(1, sx)))),
+                                   (float)Deg(Math.Atan2(2 * (w * y + x * z), 1 - 2 * (x * x + y * y))),
+                                   (float)Deg(Math.Atan2(2 * (w * z + x * y), 1 - 2 * (x * x + z * z))));
+            }
+        }
 
         /// <summary>A rotation by the given angles in degrees (z, then x, then y).</summary>
         public static Quaternion Euler(float x, float y, float z)
@@ -44,8 +66,10 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
+        public Vector3 position, localPosition;
+        public Quaternion rotation = Quaternion.identity, localRotation = Quaternion.identity;
+        public Transform parent { get; private set; }
+        public void SetParent(Transform newParent, bool worldPositionStays) => parent = newParent;
 
         /// <summary>The direction this object faces: the z axis turned by its rotation.</summary>
         public Vector3 forward
@@ -81,6 +105,8 @@ namespace UnityEngine
     public static class Time
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        /// <summary>The frames run so far; the host counts them.</summary>
+        public static int frameCount;
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static float time => realtimeSinceStartup;
         public static float unscaledTime => realtimeSinceStartup;
