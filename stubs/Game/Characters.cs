@@ -2,6 +2,7 @@
 // Pickable, ObjectDB, MonsterAI...), which can't be had here: plain objects that keep what is set on them.
 // A Character's OnDeath is where the game's death handling runs; it destroys the creature's ZDO.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -47,6 +48,9 @@ public class Player : Humanoid
     public Skills GetSkills() => m_skills;
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
     public GameObject GetHoverObject() => m_hovering;
+    /// <summary>The use key on an object: the first Interactable on it handles the use.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Interact(GameObject go, bool hold, bool alt) => go?.GetComponentsInChildren<Component>(false).OfType<Interactable>().FirstOrDefault()?.Interact(this, hold, alt);
     public string m_name = "";
     public long m_playerID;
     public override bool IsPlayer() => true;
