@@ -7,6 +7,10 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using QuestMod.Configuration;
+using QuestMod.Quests;
+using QuestMod.Quests.Client;
+using QuestMod.Quests.Server;
+using QuestMod.UI;
 using UnityEngine;
 
 namespace QuestMod
@@ -26,7 +30,32 @@ namespace QuestMod
             Headless = Application.isBatchMode;
             QuestConfig.Bind(Config);
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            QuestPacks.Current = new PlayerPack();
             Log.LogInfo("loaded" + (Headless ? " (dedicated server)" : "") + ".");
+        }
+
+        /// <summary>The world of the last frame: when it ends, the client's session ends with it.</summary>
+        private ZNet _world;
+
+        private void Update()
+        {
+            if (_world != null && _world != ZNet.instance)
+            {
+                QuestWindows.ResetSession();
+                QuestSources.Reset();
+            }
+            _world = ZNet.instance;
+            QuestServer.Tick();
+            if (Headless) return;
+            QuestWindows.Tick();
+            QuestWindowRegistry.Tick();
+        }
+
+        private void OnGUI()
+        {
+            if (Headless) return;
+            QuestTrackerReadout.Draw();
+            QuestWindows.Draw();
         }
     }
 }

@@ -110,7 +110,7 @@ public class DropTable
 {
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -127,6 +127,7 @@ public class Container : MonoBehaviour
     /// <summary>A player opens the container; mods hang on it to open their own chests.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Minimap : MonoBehaviour

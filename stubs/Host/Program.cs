@@ -1,7 +1,9 @@
 // Stand-in for the mod loader and the game: loads the plugin as BepInEx does (a GameObject with the
-// plugin component, whose Awake runs at once), starts the game's console, then hands each line typed
-// on standard input to the console, with one frame (Update, OnGUI) before it. The world's folder,
-// where the settings and quest files lie, is the first argument, else QUESTMOD_WORLD, else ./world.
+// plugin component, whose Awake runs at once), starts the game's console and a local world served by
+// this process with one local player, then hands each line typed on standard input to the console,
+// with one frame (Update, OnGUI) before it; at the end the world is saved and shut down. The world's
+// folder, where the settings, quest files and saves lie, is the first argument, else
+// QUESTMOD_WORLD, else ./world.
 using System;
 using System.IO;
 using System.Reflection;
@@ -23,6 +25,7 @@ namespace QuestMod.Host
             string world = Path.GetFullPath(worldFolder);
             Directory.CreateDirectory(world);
             Paths.ConfigPath = world;
+            SaveSystem.WorldsRoot = world;
 
             var manager = new GameObject("BepInEx_Manager");
             foreach (Type t in Assembly.Load("QuestMod").GetTypes())
@@ -31,13 +34,69 @@ namespace QuestMod.Host
             global::Console.instance = new global::Console();
             Terminal.InitTerminal();
 
+            ZNet net = StartWorld(Path.GetFileName(world));
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                manager.SendMessage("Update");
-                manager.SendMessage("OnGUI");
+                Frame(manager);
                 global::Console.instance.TryRunCommand(line.Trim());
             }
+            Frame(manager);
+            net.Save(true);
+            net.Shutdown();
+            Frame(manager);
+        }
+
+        private static void Frame(GameObject manager)
+        {
+            Time.frameCount++;
+            manager.SendMessage("Update");
+            manager.SendMessage("OnGUI");
+        }
+
+        /// <summary>The game's world start: the network, the object and prefab lists, the map and HUD, and the local player.</summary>
+        private static ZNet StartWorld(string name)
+        {
+            var world = new World { m_name = name, m_worldName = name, m_uid = name.GetStableHashCode(), m_seed = name.GetStableHashCode() };
+            ZNet net = ZNet.StartLocal(world, false);
+            ZDOMan.instance = new ZDOMan();
+            WorldGenerator.instance = new WorldGenerator(world.m_seed);
+            var game = new GameObject("_GameMain");
+            game.SetActive(false);
+            ObjectDB db = game.AddComponent<ObjectDB>();
+            ZNetScene scene = game.AddComponent<ZNetScene>();
+            game.AddComponent<ZoneSystem>();
+            game.AddComponent<Minimap>();
+            game.AddComponent<MessageHud>();
+            game.AddComponent<Hud>();
+            game.AddComponent<Menu>();
+            // The game's own prefabs that the quest files and the mod name, as its scene holds them before Awake.
+            foreach (string item in new[] { "Wood", "Stone", "Coins", "DeerHide", "Hammer" })
+            {
+                var prefab = new GameObject(item);
+                prefab.AddComponent<ItemDrop>().m_itemData = new ItemDrop.ItemData { m_dropPrefab = prefab, m_shared = { m_name = "$item_" + item.ToLowerInvariant(), m_maxStackSize = 50 } };
+                db.m_items.Add(prefab);
+                scene.m_prefabs.Add(prefab);
+            }
+            db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
+            foreach (string piece in new[] { "piece_chest_wood", "piece_chest", "piece_chest_blackmetal", "sign", "Boar" })
+            {
+                var prefab = new GameObject(piece);
+                prefab.AddComponent<ZNetView>();
+                if (piece == "Boar") prefab.AddComponent<Character>(); else prefab.AddComponent<Piece>();
+                if (piece.StartsWith("piece_chest")) prefab.AddComponent<Container>();
+                scene.m_prefabs.Add(prefab);
+            }
+            game.SetActive(true);
+
+            var body = new GameObject("Player");
+            var view = body.AddComponent<ZNetView>();
+            view.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+            Player player = body.AddComponent<Player>();
+            player.m_name = "Player";
+            player.m_playerID = ZNet.GetUID();
+            Player.m_localPlayer = player;
+            return net;
         }
     }
 }

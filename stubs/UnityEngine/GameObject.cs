@@ -1,6 +1,7 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, MonoBehaviour,
 // Application, Debug), which can't be had here: a GameObject holds its components, AddComponent runs the
-// new component's Awake, and SendMessage runs a named method on every component, as the engine's
+// new component's Awake (on an inactive object, once it is set active), and SendMessage runs a named
+// method on every component, as the engine's
 // frame loop does with Update and OnGUI.
 using System;
 using System.Collections.Generic;
@@ -68,7 +69,15 @@ namespace UnityEngine
         /// <summary>The component on this object or, failing that, on the nearest parent that has one.</summary>
         public T GetComponentInParent<T>() where T : Component
             => GetComponent<T>() ?? transform.parent?.gameObject.GetComponentInParent<T>();
-        public void SetActive(bool value) => activeSelf = value;
+        private readonly List<Component> _asleep = new List<Component>();
+
+        public void SetActive(bool value)
+        {
+            activeSelf = value;
+            if (!value) return;
+            foreach (Component c in _asleep.ToArray()) Run(c, "Awake");
+            _asleep.Clear();
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -77,7 +86,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             Components.Add(c);
-            Run(c, "Awake");
+            if (activeSelf) Run(c, "Awake"); else _asleep.Add(c);
             return c;
         }
 

@@ -2,6 +2,9 @@ using System.IO;
 using QuestMod.Configuration;
 using Xunit;
 
+// The game's objects are static, as in the game: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QuestMod.Tests
 {
     public class HostTests
@@ -23,9 +26,10 @@ namespace QuestMod.Tests
             string world = Path.Combine(Path.GetTempPath(), "questmod-host-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(world);
             File.WriteAllText(Path.Combine(world, Plugin.Guid + ".cfg"), "[1 - Quests]\nTest Quests = true\n");
-            string said = Start(world, "nope now");
+            string said = Start(world, "nope now", "quest_check");
             Assert.Contains("loaded", said);
             Assert.Contains("Unknown command nope", said);
+            Assert.Contains("all offline checks passed", said);
             Assert.True(QuestConfig.TestQuests.Value);
         }
     }
