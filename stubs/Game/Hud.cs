@@ -1,7 +1,8 @@
 // Stand-in for the game's HUD and text localization (Hud, Localization), which can't be had here:
-// the HUD's crosshair update is where hover text is set, and Localize replaces each $key it knows
-// with its words, leaving the others as they are.
+// the HUD's crosshair update, each frame, sets the hover text of what the player looks at, and
+// Localize replaces each $key it knows with its words, leaving the others as they are.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -17,9 +18,12 @@ public class Hud : MonoBehaviour
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
-    /// <summary>Runs each frame with the local player; mods hang on it to show hover text.</summary>
+    private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
+
+    /// <summary>Runs each frame with the local player: the hover text of what the player looks at; mods hang on it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+    public void UpdateCrosshair(Player player, float bowDrawPercentage)
+        => m_hoverName.text = player?.GetHoverObject()?.GetComponentsInChildren<Component>(false).OfType<Hoverable>().FirstOrDefault()?.GetHoverText() ?? "";
 }
 
 /// <summary>A line of the HUD: its text and colour.</summary>

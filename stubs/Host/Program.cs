@@ -34,34 +34,35 @@ namespace QuestMod.Host
             global::Console.instance = new global::Console();
             Terminal.InitTerminal();
 
-            ZNet net = StartWorld(Path.GetFileName(world));
+            ZNet net = StartWorld(Path.GetFileName(world), out GameObject game);
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                Frame(manager);
+                Frame(manager, game);
                 global::Console.instance.TryRunCommand(line.Trim());
             }
-            Frame(manager);
+            Frame(manager, game);
             net.Save(true);
             net.Shutdown();
-            Frame(manager);
+            Frame(manager, game);
         }
 
-        private static void Frame(GameObject manager)
+        private static void Frame(GameObject manager, GameObject game)
         {
             Time.frameCount++;
+            game.SendMessage("Update");
             manager.SendMessage("Update");
             manager.SendMessage("OnGUI");
         }
 
         /// <summary>The game's world start: the network, the object and prefab lists, the map and HUD, and the local player.</summary>
-        private static ZNet StartWorld(string name)
+        private static ZNet StartWorld(string name, out GameObject game)
         {
             var world = new World { m_name = name, m_worldName = name, m_uid = name.GetStableHashCode(), m_seed = name.GetStableHashCode() };
             ZNet net = ZNet.StartLocal(world, false);
             ZDOMan.instance = new ZDOMan();
             WorldGenerator.instance = new WorldGenerator(world.m_seed);
-            var game = new GameObject("_GameMain");
+            game = new GameObject("_GameMain");
             game.SetActive(false);
             ObjectDB db = game.AddComponent<ObjectDB>();
             ZNetScene scene = game.AddComponent<ZNetScene>();

@@ -9,23 +9,43 @@ namespace QuestMod.Tests
 {
     public class HostTests
     {
-        /// <summary>Starts the mod through the host with the given typed lines and returns what it printed.</summary>
-        internal static string Start(string world, params string[] lines)
+        /// <summary>Starts the mod through the host with the given typed lines, and actions run between them, and returns what it printed.</summary>
+        internal static string Start(string world, params object[] steps)
         {
             var output = new StringWriter();
             var before = System.Console.Out;
             System.Console.SetOut(output);
-            try { QuestMod.Host.Program.Run(world, new StringReader(string.Join("\n", lines))); }
+            try { QuestMod.Host.Program.Run(world, new Steps(steps)); }
             finally { System.Console.SetOut(before); }
             return output.ToString();
+        }
+
+        /// <summary>A world folder of its own, with the given settings lines and quest files (name, text).</summary>
+        internal static string World(string settings, params string[] files)
+        {
+            string world = Path.Combine(Path.GetTempPath(), "questmod-host-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(world, "QuestyMcTreasureface", "quests"));
+            File.WriteAllText(Path.Combine(world, Plugin.Guid + ".cfg"), settings);
+            for (int i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(world, "QuestyMcTreasureface", files[i]), files[i + 1]);
+            return world;
+        }
+
+        /// <summary>Typed lines for the host; an action in the list runs when the host asks for the line after it.</summary>
+        private sealed class Steps : TextReader
+        {
+            private readonly System.Collections.Generic.Queue<object> _steps;
+            internal Steps(object[] steps) { _steps = new System.Collections.Generic.Queue<object>(steps); }
+            public override string ReadLine()
+            {
+                while (_steps.Count > 0 && _steps.Peek() is System.Action a) { _steps.Dequeue(); a(); }
+                return _steps.Count > 0 ? (string)_steps.Dequeue() : null;
+            }
         }
 
         [Fact]
         public void The_host_loads_the_plugin_with_its_settings_and_runs_typed_lines()
         {
-            string world = Path.Combine(Path.GetTempPath(), "questmod-host-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(world);
-            File.WriteAllText(Path.Combine(world, Plugin.Guid + ".cfg"), "[1 - Quests]\nTest Quests = true\n");
+            string world = World("[1 - Quests]\nTest Quests = true\n");
             string said = Start(world, "nope now", "quest_check");
             Assert.Contains("loaded", said);
             Assert.Contains("Unknown command nope", said);

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using QuestMod.Quests;
+using QuestMod.Quests.Server;
+using UnityEngine;
+using Xunit;
+using static QuestMod.Tests.HostTests;
+
+namespace QuestMod.Tests
+{
+    /// <summary>The quest server's jobs, each through the host as a player would meet them.</summary>
+    public class JobTests
+    {
+        internal const string Quests = "{\"givers\":{\"smith\":{\"name\":\"Smith\",\"npc\":\"smith\"}},\"quests\":[" +
+            "{\"id\":\"wood\",\"title\":\"Wood\",\"giver\":\"smith\",\"text\":{\"offer\":\"Wood, please.\"},\"objectives\":[{\"collect\":{\"item\":\"Wood\",\"count\":10}}],\"rewards\":[{\"coins\":5}]}," +
+            "{\"id\":\"boars\",\"title\":\"Boars\",\"giver\":\"smith\",\"text\":{\"offer\":\"Boars!\"},\"objectives\":[{\"kill\":{\"creature\":\"Boar\",\"count\":2}}]}]}";
+
+        /// <summary>An object placed at the spot, with its network object.</summary>
+        internal static GameObject Place(string prefab, Vector3 at)
+        {
+            var go = new GameObject(prefab);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+            return go;
+        }
+
+        internal static Action Do(Action a) => a;
+
+        /// <summary>The player looks at a sign and binds it as the smith, then talks to him.</summary>
+        internal static object[] AtTheSmith(params object[] then) => new object[]
+        {
+            Do(() => Player.m_localPlayer.m_hovering = Place("sign", new Vector3(1, 0, 1))),
+            "quest_bind smith", "quest_talk smith",
+        }.Concat(then).ToArray();
+
+        internal static string Journal() => QuestSources.Server.JournalJson();
+
+        [Fact]
+        public void The_server_writes_its_starter_files_and_reads_changed_and_reloaded_ones_reporting_mistakes()
+        {
+            string world = World("");
+            Directory.Delete(Path.Combine(world, "QuestyMcTreasureface", "quests"));
+            string folder = Path.Combine(world, "QuestyMcTreasureface");
+            string said = Start(world, "quest_check",
+                Do(() => File.WriteAllText(Path.Combine(folder, "quests", "bad.json"), "{\"quests\":[{\"title\":\"no id\"}]}")),
+                "quest_reload",
+                Do(() => { File.Delete(Path.Combine(folder, "quests", "bad.json")); System.Threading.Thread.Sleep(5200); }),
+                "quest_check");
+            Assert.True(File.Exists(Path.Combine(folder, "quests", "first-steps.json")));
+            Assert.True(File.Exists(Path.Combine(folder, "quest-sets.example.json")));
+            Assert.Contains("quest_reload:", said);
+            Assert.Contains("a quest needs an 'id'", said);
+            Assert.Contains("2 quests on", said.Substring(said.LastIndexOf("quest_check: the sources")));
+        }
+
+        [Fact]
+        public void Quest_sets_lists_the_sets_and_the_mistakes_of_the_file()
+        {
+            string world = World("", "quests/smith.json", Quests.Replace("\"id\":\"wood\",", "\"id\":\"wood\",\"town\":\"vale\","),
+                "quest-sets.json", "{\"format\":1,\"sets\":[{\"set\":\"vale\",\"town\":\"vale\",\"colour\":1}]}");
+            string said = Start(world, "quest_sets");
+            Assert.Contains("the field \"colour\" is not one this version knows", said);
+        }
+
+        [Fact]
+        public void A_bound_giver_talks_through_the_channel_and_is_unbound()
+        {
+            string said = Start(World("", "quests/smith.json", Quests), AtTheSmith(
+                Do(() => Assert.Contains("\"wood\"", QuestSources.Server.DialogJson())),
+                Do(() => Assert.Single(QuestServer.Session.Disk.Store.BoundGivers)),
+                "quest_unbind smith",
+                Do(() => Assert.Empty(QuestServer.Session.Disk.Store.BoundGivers))));
+            Assert.Contains("Bound sign as 'smith'", said);
+        }
+
+        [Fact]
+        public void The_test_book_talks_and_advances()
+        {
+            string said = Start(World("[1 - Quests]\nTest Quests = true\n"), "quest_test talk",
+                Do(() => QuestSources.Server.Accept("test_gather")), "quest_test advance", "quest_check");
+            Assert.Contains("The Test Giver", said);
+            Assert.Contains("test_gather  [active]", said);
+        }
+
+        [Fact]
+        public void A_creature_killed_by_the_player_moves_a_kill_quest_on()
+        {
+            string said = Start(World("", "quests/smith.json", Quests), AtTheSmith(
+                Do(() => QuestSources.Server.Accept("boars")), "quest_check",
+                Do(() =>
+                {
+                    GameObject boar = Place("Boar", new Vector3(2, 0, 2));
+                    boar.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_attackers + "Player", true);
+                    boar.AddComponent<Character>().OnDeath();
+                }), "quest_check"));
+            Assert.Contains("kills: 1 counted", said);
+        }
+
+        [Fact]
+        public void The_notice_board_is_placed_and_removed()
+        {
+            string said = Start(World("", "quests/smith.json", Quests), "quest_board_place smith",
+                Do(() =>
+                {
+                    ZDO board = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == NoticeBoardPrefab.Hash);
+                    GameObject go = UnityEngine.Object.Instantiate(NoticeBoardPrefab.Prefab, board.GetPosition(), Quaternion.identity);
+                    go.GetComponent<ZNetView>().m_zdo = board;
+                    Player.m_localPlayer.m_hovering = go;
+                }), "quest_board_remove",
+                Do(() => Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetPrefab() == NoticeBoardPrefab.Hash)));
+            Assert.Contains("Notice board placed and bound as the giver smith", said);
+        }
+
+        [Fact]
+        public void The_quest_state_is_saved_with_the_world_and_read_back_at_the_next_start()
+        {
+            string world = World("", "quests/smith.json", Quests);
+            Start(world, AtTheSmith(Do(() => QuestSources.Server.Accept("boars")), "quest_check"));
+            string said = Start(world, "quest_check");
+            Assert.Contains("boars  [active]", said);
+        }
+    }
+}
