@@ -53,6 +53,9 @@ namespace QuestMod.Host
             game.SendMessage("Update");
             manager.SendMessage("Update");
             manager.SendMessage("OnGUI");
+            Input.KeysDown.Clear();
+            ZInput.Down.Clear();
+            ZInput.Wheel = 0f;
         }
 
         /// <summary>The game's world start: the network, the object and prefab lists, the map and HUD, and the local player.</summary>
