@@ -34,13 +34,14 @@ namespace QuestMod
             Log.LogInfo("loaded" + (Headless ? " (dedicated server)" : "") + ".");
         }
 
-        /// <summary>The world of the last frame: when it ends, the client's session ends with it.</summary>
+        /// <summary>The world of the last frame: when it ends, the server's and the client's session end with it.</summary>
         private ZNet _world;
 
         private void Update()
         {
             if (_world != null && _world != ZNet.instance)
             {
+                QuestServer.Reset();
                 QuestWindows.ResetSession();
                 QuestSources.Reset();
             }

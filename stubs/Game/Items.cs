@@ -12,6 +12,8 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    protected internal override void Cloned() { m_itemData = m_itemData.Clone(); m_itemData.m_shared = (ItemData.SharedData)m_itemData.m_shared.Copy(); }
+
     /// <summary>Puts the item into the world as a new object of its prefab at the position.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -47,6 +49,7 @@ public class ItemDrop : MonoBehaviour
             public bool m_teleportable = true, m_questItem, m_useDurability;
             public Skills.SkillType m_skillType;
             public PieceTable m_buildPieces;
+            internal object Copy() => MemberwiseClone();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -120,9 +123,10 @@ public class Container : MonoBehaviour, Interactable
     public bool m_checkGuardStone = true, m_autoDestroyEmpty;
     public DropTable m_defaultItems = new DropTable();
     public GameObject m_destroyedLootPrefab;
-    private readonly Inventory m_inventory = new Inventory();
+    private Inventory m_inventory = new Inventory();
 
     public Inventory GetInventory() => m_inventory;
+    protected internal override void Cloned() => m_inventory = new Inventory();
 
     /// <summary>A player opens the container; mods hang on it to open their own chests.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

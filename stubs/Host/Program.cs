@@ -83,11 +83,11 @@ namespace QuestMod.Host
                 scene.m_prefabs.Add(prefab);
             }
             db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
-            foreach (string piece in new[] { "piece_chest_wood", "piece_chest", "piece_chest_blackmetal", "sign", "Boar" })
+            foreach (string piece in new[] { "piece_chest_wood", "piece_chest", "piece_chest_blackmetal", "sign", "Boar", "Greyling", "Skeleton_Meadows_noarcher" })
             {
                 var prefab = new GameObject(piece);
                 prefab.AddComponent<ZNetView>();
-                if (piece == "Boar") prefab.AddComponent<Character>(); else prefab.AddComponent<Piece>();
+                if (char.IsUpper(piece[0])) prefab.AddComponent<Character>(); else prefab.AddComponent<Piece>();
                 if (piece.StartsWith("piece_chest")) prefab.AddComponent<Container>();
                 scene.m_prefabs.Add(prefab);
             }

@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         public string name = "";
 
-        /// <summary>A copy of a GameObject with a copy of each of its components, as the engine makes.</summary>
+        /// <summary>A copy of a GameObject with a copy of each of its components and their own data, as the engine makes.</summary>
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
             var copy = new GameObject(original.name + "(Clone)");
@@ -23,6 +23,7 @@ namespace UnityEngine
                 if (c is Transform) continue;
                 var clone = (Component)c.MemberwiseClone();
                 clone.gameObject = copy;
+                clone.Cloned();
                 copy.Components.Add(clone);
             }
             return copy;
@@ -45,6 +46,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public T GetComponent<T>() where T : Component => gameObject?.GetComponent<T>();
+        /// <summary>A fresh copy of the data that the engine copies by value (a component's own objects, not the engine's).</summary>
+        protected internal virtual void Cloned() { }
     }
 
     public class Behaviour : Component
