@@ -120,5 +120,27 @@ namespace QuestMod.Tests
             string said = Start(world, "quest_check");
             Assert.Contains("boars  [active]", said);
         }
+
+        [Fact]
+        public void Another_mods_quests_are_posted_on_a_notice_board_and_counted_by_its_reports_within_the_coin_ceiling()
+        {
+            const string Theirs = "{\"givers\":{\"other.board\":{\"role\":\"Board\"}},\"quests\":[" +
+                "{\"id\":\"other.hunt\",\"title\":\"Hunt\",\"giver\":\"other.board\",\"objectives\":[{\"id\":\"t1\",\"label\":\"Trolls\",\"outside\":2}],\"rewards\":[{\"coins\":10}]}," +
+                "{\"id\":\"other.rich\",\"title\":\"Rich\",\"giver\":\"other.board\",\"objectives\":[{\"id\":\"t1\",\"label\":\"Gold\",\"outside\":1}],\"rewards\":[{\"coins\":5000}]}]}";
+            // Registered for the process, as another mod does: gone again after this test.
+            try
+            {
+                string said = Start(World("", "quests/smith.json", Quests),
+                    Do(() => Assert.True(QuestingQuestAPI.RegisterQuests("other", "other.", () => Theirs))), "quest_reload",
+                    "quest_board_place board1 Board", "quest_talk board1", "quest_check",
+                    Do(() => Assert.DoesNotContain("other.rich", QuestSources.Server.DialogJson())),
+                    Do(() => QuestSources.Server.Accept("other.hunt")), "quest_check",
+                    Do(() => Assert.True(QuestingQuestAPI.ReportProgress("other", ZNet.GetUID(), "other.hunt", "t1", 1))),
+                    Do(() => Assert.False(QuestingQuestAPI.ReportProgress("other", ZNet.GetUID(), "other.hunt", "nope", 1))));
+                Assert.Contains("other.hunt  [offer]", said);
+                Assert.Contains("the quest pays 5000 coins in all, above the ceiling of 1000", said);
+            }
+            finally { QuestingQuestAPI.UnregisterQuests("other"); }
+        }
     }
 }
