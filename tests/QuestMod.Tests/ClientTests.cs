@@ -75,11 +75,20 @@ namespace QuestMod.Tests
         }
 
         [Fact]
-        public void Another_mod_reads_the_journal_and_talks_through_the_api()
+        public void Another_mod_reads_the_journal_marks_and_talks_and_draws_the_pinned_quests_through_the_api()
         {
             Start(Smith(), AtTheSmith(MarksSent,
                 Do(() => QuestSources.Server.CloseDialog()), "quest_check",
                 Do(() => Assert.True(QuestingQuestAPI.HasWork("smith"))),
+                Do(() => Assert.Equal(QuestingQuestAPI.MarkOffer, QuestingQuestAPI.MarkFor("smith"))),
+                Do(() => Assert.NotNull(QuestingQuestAPI.HoverLine("smith"))),
+                Do(() => Assert.Null(QuestingQuestAPI.HoverLine("nobody"))),
+                Do(() => Assert.True(QuestingQuestAPI.ToggleJournal())), "quest_check",
+                Do(() => Assert.True(QuestingQuestAPI.JournalOpen)),
+                Do(() => Assert.True(QuestingQuestAPI.ClaimPinned("hud"))),
+                Do(() => Assert.False(QuestingQuestAPI.ClaimPinned("other"))),
+                Do(() => QuestingQuestAPI.ReleasePinned("hud")),
+                Do(() => Assert.Null(QuestingQuestAPI.PinnedOwner)),
                 Do(() => Assert.True(QuestingQuestAPI.Talk("smith"))), "quest_check",
                 Do(() => Assert.Contains("\"wood\"", QuestingQuestAPI.GetDialogJson())),
                 Do(() => Assert.NotNull(QuestingQuestAPI.GetJournalJson()))));

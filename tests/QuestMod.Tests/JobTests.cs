@@ -98,7 +98,7 @@ namespace QuestMod.Tests
         }
 
         [Fact]
-        public void The_notice_board_is_placed_and_removed()
+        public void The_notice_board_is_placed_shows_its_hover_talks_on_use_and_is_removed()
         {
             string said = Start(World("", "quests/smith.json", Quests), "quest_board_place smith",
                 Do(() =>
@@ -107,7 +107,12 @@ namespace QuestMod.Tests
                     GameObject go = UnityEngine.Object.Instantiate(NoticeBoardPrefab.Prefab, board.GetPosition(), Quaternion.identity);
                     go.GetComponent<ZNetView>().m_zdo = board;
                     Player.m_localPlayer.m_hovering = go;
-                }), "quest_board_remove",
+                    System.Threading.Thread.Sleep(1100); // the server sends a giver's marks at most once a second
+                }), "quest_check", "quest_check",
+                Do(() => Assert.StartsWith(Localization.instance.Localize("$qst_board_name") + "\n", Hud.instance.m_hoverName.text)),
+                Do(() => Player.m_localPlayer.Interact(Player.m_localPlayer.GetHoverObject(), false, false)), "quest_check",
+                Do(() => Assert.Contains("\"wood\"", QuestSources.Server.DialogJson())),
+                "quest_board_remove",
                 Do(() => Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetPrefab() == NoticeBoardPrefab.Hash)));
             Assert.Contains("Notice board placed and bound as the giver smith", said);
         }
