@@ -5,7 +5,7 @@ namespace QuestMod.Tests
 {
     public class ChannelTests
     {
-        static ZPackage Request(QuestRequest kind, string id, int arg = 0)
+        internal static ZPackage Request(QuestRequest kind, string id, int arg = 0)
         {
             var pkg = new ZPackage();
             QuestFrames.WriteRequest(new ZPackageWire(pkg), kind, id, arg);

@@ -147,5 +147,23 @@ namespace QuestMod.Tests
             }
             finally { QuestingQuestAPI.UnregisterQuests("other"); }
         }
+
+        private sealed class Socket : ISocket { public string GetHostName() => "Steam_7"; }
+
+        [Fact]
+        public void A_joining_player_gets_the_quest_channel_and_is_answered()
+        {
+            int answers = 0;
+            string said = Start(World("[1 - Quests]\nTest Quests = true\n"), "quest_check",
+                Do(() =>
+                {
+                    ZNet client = ZNet.instance.Connect(7, "Bo", new Socket());
+                    client.GetServerRPC().Register<ZPackage>("QuestMod_S2C", (rpc, pkg) => answers++);
+                    client.GetServerRPC().Invoke("QuestMod_C2S", ChannelTests.Request(QuestRequest.Hello, ""));
+                }), "quest_check",
+                Do(() => Assert.True(answers > 0)));
+            var players = System.Text.RegularExpressions.Regex.Matches(said, @"test book: \d+ quests, (\d) player").Select(m => m.Groups[1].Value);
+            Assert.Equal("1 2", string.Join(" ", players.Where((p, i) => i % 2 == 0)));
+        }
     }
 }
