@@ -38,7 +38,7 @@ namespace QuestMod.Configuration
 
         internal static void Bind(ConfigFile config)
         {
-            QuestBook = config.Bind(Quests, "Quest Book", QuestBookMode.Files, "Which quests the server serves: Files (the world's quest files), Test (the built-in test quests) or Off.");
+            QuestBook = config.Bind(Quests, "Quest Book", QuestMod.Quests.Server.ServeRules.DefaultBook, "Which quests the server serves: Files (the world's quest files), Test (the built-in test quests) or Off.");
             TestQuests = config.Bind(Quests, "Test Quests", false, "The server serves the built-in test quests (quest_test talk / advance). For testing only.");
             GiverRange = config.Bind(Quests, "Giver Range", 8f, "How near, in metres, a player must stand to talk to a quest giver (3 to 30).");
             KillRange = config.Bind(Quests, "Kill Range", 100f, "How near, in metres, a player must be to a creature's death to get the kill.");
