@@ -2,7 +2,6 @@
 // Pickable, ObjectDB, MonsterAI...), which can't be had here: plain objects that keep what is set on them.
 // A Character's OnDeath is where the game's death handling runs; it destroys the creature's ZDO.
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -50,7 +49,7 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     /// <summary>The use key on an object: the first Interactable on it handles the use.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Interact(GameObject go, bool hold, bool alt) => go?.GetComponentsInChildren<Component>(false).OfType<Interactable>().FirstOrDefault()?.Interact(this, hold, alt);
+    public void Interact(GameObject go, bool hold, bool alt) => go?.GetComponent<Interactable>()?.Interact(this, hold, alt);
     public string m_name = "";
     public long m_playerID;
     public override bool IsPlayer() => true;

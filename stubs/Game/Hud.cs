@@ -2,7 +2,6 @@
 // the HUD's crosshair update, each frame, sets the hover text of what the player looks at, and
 // Localize replaces each $key it knows with its words, leaving the others as they are.
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -23,7 +22,7 @@ public class Hud : MonoBehaviour
     /// <summary>Runs each frame with the local player: the hover text of what the player looks at; mods hang on it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage)
-        => m_hoverName.text = player?.GetHoverObject()?.GetComponentsInChildren<Component>(false).OfType<Hoverable>().FirstOrDefault()?.GetHoverText() ?? "";
+        => m_hoverName.text = player?.GetHoverObject()?.GetComponent<Hoverable>()?.GetHoverText() ?? "";
 }
 
 /// <summary>A line of the HUD: its text and colour.</summary>

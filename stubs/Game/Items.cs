@@ -12,7 +12,7 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    protected internal override void Cloned() { m_itemData = m_itemData.Clone(); m_itemData.m_shared = (ItemData.SharedData)m_itemData.m_shared.Copy(); }
+    protected internal override void Cloned() { m_itemData = m_itemData.Clone(); m_itemData.m_shared = m_itemData.m_shared.Copy(); }
 
     /// <summary>Puts the item into the world as a new object of its prefab at the position.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -38,7 +38,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => 100f;
         public Sprite GetIcon() => null;
-        public ItemData Clone() { var copy = (ItemData)MemberwiseClone(); return copy; }
+        public ItemData Clone() => (ItemData)MemberwiseClone();
 
         public class SharedData
         {
@@ -49,7 +49,7 @@ public class ItemDrop : MonoBehaviour
             public bool m_teleportable = true, m_questItem, m_useDurability;
             public Skills.SkillType m_skillType;
             public PieceTable m_buildPieces;
-            internal object Copy() => MemberwiseClone();
+            internal SharedData Copy() => (SharedData)MemberwiseClone();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

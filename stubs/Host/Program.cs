@@ -83,14 +83,22 @@ namespace QuestMod.Host
                 scene.m_prefabs.Add(prefab);
             }
             db.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
-            foreach (string piece in new[] { "piece_chest_wood", "piece_chest", "piece_chest_blackmetal", "sign", "Boar", "Greyling", "Skeleton_Meadows_noarcher" })
+            GameObject Networked(string prefabName)
             {
-                var prefab = new GameObject(piece);
+                var prefab = new GameObject(prefabName);
                 prefab.AddComponent<ZNetView>();
-                if (char.IsUpper(piece[0])) prefab.AddComponent<Character>(); else prefab.AddComponent<Piece>();
-                if (piece.StartsWith("piece_chest")) prefab.AddComponent<Container>();
                 scene.m_prefabs.Add(prefab);
+                return prefab;
             }
+            foreach (string chest in new[] { "piece_chest_wood", "piece_chest", "piece_chest_blackmetal" })
+            {
+                GameObject prefab = Networked(chest);
+                prefab.AddComponent<Piece>();
+                prefab.AddComponent<Container>();
+            }
+            Networked("sign").AddComponent<Piece>();
+            foreach (string creature in new[] { "Boar", "Greyling", "Skeleton_Meadows_noarcher" })
+                Networked(creature).AddComponent<Character>();
             game.SetActive(true);
 
             var body = new GameObject("Player");

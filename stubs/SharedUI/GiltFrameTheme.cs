@@ -49,10 +49,7 @@ namespace SharedUI
         public static void DrawDot(Rect r, Color colour) { }
         public static void DrawShadowed(Rect r, string text, GUIStyle style) { }
     }
-}
 
-namespace SharedUI
-{
     /// <summary>Which windows want the cursor and hold the game's input; the cursor shows while any wants it.</summary>
     public static class UIFocus
     {

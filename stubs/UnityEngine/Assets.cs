@@ -5,10 +5,7 @@ namespace UnityEngine
     {
         public Texture2D texture;
     }
-}
 
-namespace UnityEngine
-{
     /// <summary>Unity's packed art: its format can't be read here, so no data opens as a bundle.</summary>
     public class AssetBundle : Object
     {

@@ -43,11 +43,10 @@ namespace UnityEngine
     public class Texture2D
     {
         private readonly Color[] _pixels;
-        private readonly int _width;
-        public Texture2D(int width, int height) { _width = width; this.height = height; _pixels = new Color[width * height]; }
-        public int width => _width;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
+        public int width { get; }
         public int height { get; }
-        public void SetPixel(int x, int y, Color c) => _pixels[y * _width + x] = c;
+        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void Apply() { }
     }
 

@@ -1,8 +1,8 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, MonoBehaviour,
 // Application, Debug), which can't be had here: a GameObject holds its components, AddComponent runs the
 // new component's Awake (on an inactive object, once it is set active), and SendMessage runs a named
-// method on every component, as the engine's
-// frame loop does with Update and OnGUI.
+// method on every component, as the engine's frame loop does with Update and OnGUI.
+// GetComponent finds a component by its class or by an interface it implements, as the engine's does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +45,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
-        public T GetComponent<T>() where T : Component => gameObject?.GetComponent<T>();
+        public T GetComponent<T>() => gameObject != null ? gameObject.GetComponent<T>() : default;
         /// <summary>A fresh copy of the data that the engine copies by value (a component's own objects, not the engine's).</summary>
         protected internal virtual void Cloned() { }
     }
@@ -93,10 +93,10 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component
+        public T GetComponent<T>()
         {
             foreach (Component c in Components) if (c is T t) return t;
-            return null;
+            return default;
         }
 
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component => GetComponent<T>();

@@ -25,6 +25,15 @@ namespace QuestMod.Tests
             return go;
         }
 
+        /// <summary>The object the game's scene makes from a network object: its prefab's copy, woken.</summary>
+        internal static GameObject Spawn(ZDO zdo)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity);
+            go.GetComponent<ZNetView>().m_zdo = zdo;
+            go.SendMessage("Awake");
+            return go;
+        }
+
         internal static Action Do(Action a) => a;
 
         /// <summary>The player looks at a sign and binds it as the smith, then talks to him.</summary>
@@ -103,10 +112,7 @@ namespace QuestMod.Tests
             string said = Start(World("", "quests/smith.json", Quests), "quest_board_place smith",
                 Do(() =>
                 {
-                    ZDO board = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == NoticeBoardPrefab.Hash);
-                    GameObject go = UnityEngine.Object.Instantiate(NoticeBoardPrefab.Prefab, board.GetPosition(), Quaternion.identity);
-                    go.GetComponent<ZNetView>().m_zdo = board;
-                    Player.m_localPlayer.m_hovering = go;
+                    Player.m_localPlayer.m_hovering = Spawn(ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == NoticeBoardPrefab.Hash));
                     System.Threading.Thread.Sleep(1100); // the server sends a giver's marks at most once a second
                 }), "quest_check", "quest_check",
                 Do(() => Assert.StartsWith(Localization.instance.Localize("$qst_board_name") + "\n", Hud.instance.m_hoverName.text)),

@@ -33,25 +33,16 @@ namespace QuestMod.Tests
             "quest_treasure_status",
         })).Concat(then).ToArray();
 
-        /// <summary>The chest the dig raised, as the game's scene makes it from its network object.</summary>
-        internal static GameObject Chest()
-        {
-            ZDO zdo = ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == TreasureRules.ChestPrefab(0).GetStableHashCode());
-            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity);
-            chest.GetComponent<ZNetView>().m_zdo = zdo;
-            chest.SendMessage("Awake");
-            return chest;
-        }
+        /// <summary>The chest the dig raised.</summary>
+        internal static GameObject Chest() => Spawn(ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == TreasureRules.ChestPrefab(0).GetStableHashCode()));
 
         /// <summary>The player kills every guardian standing.</summary>
         internal static readonly Action KillGuardians = () =>
         {
             foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetString(TreasureChest.KeyGuardian) != "").ToList())
             {
-                GameObject guardian = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity);
-                guardian.GetComponent<ZNetView>().m_zdo = zdo;
                 zdo.Set(ZDOVars.s_attackers + "Player", true);
-                guardian.GetComponent<Character>().OnDeath();
+                Spawn(zdo).GetComponent<Character>().OnDeath();
             }
         };
 
