@@ -1,7 +1,8 @@
 /*
  * The class that BepInEx loads. Awake sets the log and whether this is a dedicated server, binds the
  * settings, applies every Harmony patch of the assembly and starts the parts that nothing else
- * starts; Update and OnGUI tick and draw the parts that need a frame.
+ * starts (on a dedicated server, where no terminal is set up, the console commands); Update and
+ * OnGUI tick and draw the parts that need a frame.
  */
 using BepInEx;
 using BepInEx.Logging;
@@ -31,6 +32,12 @@ namespace QuestMod
             QuestConfig.Bind(Config);
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             QuestPacks.Current = new PlayerPack();
+            if (Headless)
+            {
+                QuestCommands.RegisterNow();
+                NoticeBoardNet.RegisterNow();
+                Quests.Treasure.TreasureCommands.RegisterNow();
+            }
             Log.LogInfo("loaded" + (Headless ? " (dedicated server)" : "") + ".");
         }
 
@@ -44,12 +51,17 @@ namespace QuestMod
                 QuestServer.Reset();
                 QuestWindows.ResetSession();
                 QuestSources.Reset();
+                NoticeBoardNet.Reset();
+                QuestingQuestAPI.WorldEnded();
             }
             _world = ZNet.instance;
             QuestServer.Tick();
+            NoticeBoardNet.ServerTick();
             if (Headless) return;
+            NoticeBoardNet.ClientTick();
             QuestWindows.Tick();
             QuestWindowRegistry.Tick();
+            QuestingQuestAPI.Tick();
         }
 
         private void OnGUI()

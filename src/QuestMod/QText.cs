@@ -5,12 +5,14 @@
  * areas during static initialization, and _current starts as that same dictionary, so lookups work
  * before any language is set. FromWire goes the other way: it matches a server message against the
  * English texts of the qst_wire_ keys, pulls out the placeholder words, and reissues the message
- * through L in the current language.
+ * through L in the current language. A postfix of the game's SetupLanguage adds every key to the
+ * game's own texts, so the names the mod gives the game's objects read as words.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using HarmonyLib;
 
 namespace QuestMod.Quests
 {
@@ -139,6 +141,17 @@ namespace QuestMod.Quests
             // Any failure, in building or in matching, leaves the message as the server sent it.
             // If building failed, _wire stays null and the next call tries to build again.
             return text;
+        }
+
+        /// <summary>The names the mod hands the game ($qst_board_name, $qst_tr_map_0…) read as words: each time the game sets its texts up, the mod's are added.</summary>
+        [HarmonyPatch(typeof(Localization), "SetupLanguage")]
+        internal static class SetupLanguagePatch
+        {
+            [HarmonyPostfix]
+            private static void Postfix(Localization __instance)
+            {
+                foreach (string key in English.Keys) { __instance.AddWord(key, L(key)); }
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's HUD and text localization (Hud, Localization), which can't be had here:
 // the HUD's crosshair update, each frame, sets the hover text of what the player looks at, and
+// SetupLanguage starts a language with no words (the game's own are not here), AddWord adds one, and
 // Localize replaces each $key it knows with its words, leaving the others as they are.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -38,6 +39,10 @@ public class Localization
     private readonly Dictionary<string, string> _words = new Dictionary<string, string>();
 
     public void AddWord(string key, string text) => _words[key] = text;
+
+    /// <summary>The game sets a language's texts up here (at its start); mods add their words as a postfix.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool SetupLanguage(string language) { _words.Clear(); return true; }
 
     public string Localize(string text)
         => text == null ? "" : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => _words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Value);

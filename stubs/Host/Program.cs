@@ -3,7 +3,8 @@
 // this process with one local player, then hands each line typed on standard input to the console,
 // with one frame (Update, OnGUI) before it; at the end the world is saved and shut down. The world's
 // folder, where the settings, quest files and saves lie, is the first argument, else
-// QUESTMOD_WORLD, else ./world.
+// QUESTMOD_WORLD, else ./world. Started with -batchmode, it does a dedicated server's part: a
+// dedicated world with no local player, and no InitTerminal (typed lines still go to the console).
 using System;
 using System.IO;
 using System.Reflection;
@@ -16,7 +17,7 @@ namespace QuestMod.Host
     {
         public static int Main(string[] args)
         {
-            Run(args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("QUESTMOD_WORLD") ?? "world", System.Console.In);
+            Run(Array.Find(args, a => a != "-batchmode") ?? Environment.GetEnvironmentVariable("QUESTMOD_WORLD") ?? "world", System.Console.In);
             return 0;
         }
 
@@ -31,10 +32,12 @@ namespace QuestMod.Host
             foreach (Type t in Assembly.Load("QuestMod").GetTypes())
                 if (t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(t);
 
+            Localization.instance.SetupLanguage("English");
             global::Console.instance = new global::Console();
-            Terminal.InitTerminal();
+            bool dedicated = Application.isBatchMode;
+            if (!dedicated) Terminal.InitTerminal();
 
-            ZNet net = StartWorld(Path.GetFileName(world), out GameObject game);
+            ZNet net = StartWorld(Path.GetFileName(world), dedicated, out GameObject game);
             string line;
             while ((line = input.ReadLine()) != null)
             {
@@ -58,11 +61,11 @@ namespace QuestMod.Host
             ZInput.Wheel = 0f;
         }
 
-        /// <summary>The game's world start: the network, the object and prefab lists, the map and HUD, and the local player.</summary>
-        private static ZNet StartWorld(string name, out GameObject game)
+        /// <summary>The game's world start: the network, the object and prefab lists, the map and HUD, and the local player (none on a dedicated server).</summary>
+        private static ZNet StartWorld(string name, bool dedicated, out GameObject game)
         {
             var world = new World { m_name = name, m_worldName = name, m_uid = name.GetStableHashCode(), m_seed = name.GetStableHashCode() };
-            ZNet net = ZNet.StartLocal(world, false);
+            ZNet net = ZNet.StartLocal(world, dedicated);
             ZDOMan.instance = new ZDOMan();
             WorldGenerator.instance = new WorldGenerator(world.m_seed);
             game = new GameObject("_GameMain");
@@ -100,6 +103,7 @@ namespace QuestMod.Host
             foreach (string creature in new[] { "Boar", "Greyling", "Skeleton_Meadows_noarcher" })
                 Networked(creature).AddComponent<Character>();
             game.SetActive(true);
+            if (dedicated) return net;
 
             var body = new GameObject("Player");
             var view = body.AddComponent<ZNetView>();

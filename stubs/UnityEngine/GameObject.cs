@@ -145,6 +145,6 @@ namespace UnityEngine
     {
         None = 0,
         Escape = 27,
-        J = 106,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
     }
 }

@@ -93,5 +93,20 @@ namespace QuestMod.Tests
                 Do(() => Assert.Contains("\"wood\"", QuestingQuestAPI.GetDialogJson())),
                 Do(() => Assert.NotNull(QuestingQuestAPI.GetJournalJson()))));
         }
+
+        [Fact]
+        public void Another_mod_hears_the_change_when_a_quest_is_accepted()
+        {
+            int heard = 0;
+            System.Action listener = () => heard++;
+            QuestingQuestAPI.Changed += listener;
+            try
+            {
+                Start(Smith(), AtTheSmith("quest_check", Do(() => heard = 0),
+                    Do(() => QuestSources.Server.Accept("boars")), "quest_check", "quest_check",
+                    Do(() => Assert.True(heard > 0))));
+            }
+            finally { QuestingQuestAPI.Changed -= listener; }
+        }
     }
 }

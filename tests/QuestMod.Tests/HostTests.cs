@@ -52,5 +52,19 @@ namespace QuestMod.Tests
             Assert.Contains("all offline checks passed", said);
             Assert.True(QuestConfig.TestQuests.Value);
         }
+
+        [Fact]
+        public void Started_with_batchmode_the_host_is_a_dedicated_server_whose_console_answers_the_mods_commands()
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (string arg in new[] { typeof(QuestMod.Host.Program).Assembly.Location, World(""), "-batchmode" }) start.ArgumentList.Add(arg);
+            using var host = System.Diagnostics.Process.Start(start);
+            host.StandardInput.WriteLine("quest_sets");
+            host.StandardInput.Close();
+            string said = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Assert.Contains("loaded (dedicated server)", said);
+            Assert.Contains("quest sets: the quests use", said);
+        }
     }
 }

@@ -115,12 +115,21 @@ namespace QuestMod.Tests
                     Player.m_localPlayer.m_hovering = Spawn(ZDOMan.instance.m_objectsByID.Values.First(z => z.GetPrefab() == NoticeBoardPrefab.Hash));
                     System.Threading.Thread.Sleep(1100); // the server sends a giver's marks at most once a second
                 }), "quest_check", "quest_check",
-                Do(() => Assert.StartsWith(Localization.instance.Localize("$qst_board_name") + "\n", Hud.instance.m_hoverName.text)),
+                Do(() => Assert.StartsWith("Notice board\n", Hud.instance.m_hoverName.text)),
                 Do(() => Player.m_localPlayer.Interact(Player.m_localPlayer.GetHoverObject(), false, false)), "quest_check",
                 Do(() => Assert.Contains("\"wood\"", QuestSources.Server.DialogJson())),
                 "quest_board_remove",
                 Do(() => Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetPrefab() == NoticeBoardPrefab.Hash)));
             Assert.Contains("Notice board placed and bound as the giver smith", said);
+        }
+
+        [Fact]
+        public void A_notice_board_built_by_the_host_is_bound_as_a_giver_and_stands_in_the_hammer_menu()
+        {
+            Start(World("", "quests/smith.json", Quests),
+                Do(() => Place(NoticeBoardPrefab.Name, new Vector3(3, 0, 3))), "quest_check",
+                Do(() => Assert.Single(QuestServer.Session.Disk.Store.BoundGivers)),
+                Do(() => Assert.Contains(NoticeBoardPrefab.Prefab, NoticeBoardMenu.HammerTable().m_pieces)));
         }
 
         [Fact]
