@@ -1,8 +1,9 @@
 // Stand-in for the game's items, containers, map, messages, terrain and world generator (ItemDrop,
 // Inventory, Container, Minimap, MessageHud, InventoryGui, TerrainOp, WorldGenerator, Heightmap),
 // which can't be had here: an Inventory holds items, a Container holds an Inventory, the map keeps
-// its pins, a message is printed, and the world generator is a plain one (biomes in rings around
-// the centre, gentle hills) that lets the treasure search run.
+// its pins, a message and a tooltip are shown in the game's texts (Localize), and the world
+// generator is a plain one (biomes in rings around the centre, gentle hills) that lets the treasure
+// search run.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -54,7 +55,7 @@ public class ItemDrop : MonoBehaviour
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
-            => item.m_shared.m_description;
+            => Localization.instance.Localize(item.m_shared.m_description);
     }
 }
 
@@ -177,7 +178,7 @@ public class MessageHud : MonoBehaviour
 
     private void Awake() { instance = this; }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => System.Console.WriteLine("[" + type + "] " + text);
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null) => System.Console.WriteLine("[" + type + "] " + Localization.instance.Localize(text));
 }
 
 public class InventoryGui : MonoBehaviour
