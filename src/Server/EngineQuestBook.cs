@@ -243,7 +243,10 @@ namespace QuestMod.Quests.Server
             // No open dialog, or a giver no longer in the directory, gives no dialog snapshot.
             if (npc == null) return null;
             DialogState state = _engine.BuildDialog(Rec(player), npc, Facts);
-            return Engine.DialogJson.Build(_client, state, PlainLabeler.Instance, null, null, null);
+            // The rows count what the journal counts: the character's own counters for its quests.
+            JournalState journal = _engine.BuildJournal(Rec(player), null);
+            return Engine.DialogJson.Build(_client, state, PlainLabeler.Instance, null, null,
+                id => journal.Active.Find(q => q.Id == id) is { } jq ? new Dictionary<string, int>(jq.Objectives) : null);
         }
 
         public bool OpenDialog(string player, string giverId)

@@ -96,15 +96,25 @@ namespace QuestMod.Tests
         public void A_creature_killed_by_the_player_moves_a_kill_quest_on()
         {
             string said = Start(World("", "quests/smith.json", Quests), AtTheSmith(
-                Do(() => QuestSources.Server.Accept("boars")), "quest_check",
-                Do(() =>
-                {
-                    GameObject boar = Place("Boar", new Vector3(2, 0, 2));
-                    boar.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_attackers + "Player", true);
-                    boar.AddComponent<Character>().OnDeath();
-                }), "quest_check"));
+                Do(() => QuestSources.Server.Accept("boars")), "quest_check", KillBoar, "quest_check"));
             Assert.Contains("kills: 1 counted", said);
         }
+
+        [Fact]
+        public void A_kill_quest_made_ready_by_the_players_kills_shows_its_objective_done_in_the_dialog()
+        {
+            Start(World("", "quests/smith.json", Quests), AtTheSmith(
+                Do(() => QuestSources.Server.Accept("boars")), "quest_check", KillBoar, KillBoar, "quest_check", "quest_talk smith", "quest_check",
+                Do(() => Assert.Contains("\"kind\":\"kill\",\"label\":\"Boar\",\"have\":2,\"need\":2,\"done\":true", QuestSources.Server.DialogJson()))));
+        }
+
+        /// <summary>The player kills a boar.</summary>
+        private static readonly Action KillBoar = () =>
+        {
+            GameObject boar = Place("Boar", new Vector3(2, 0, 2));
+            boar.GetComponent<ZNetView>().m_zdo.Set(ZDOVars.s_attackers + "Player", true);
+            boar.AddComponent<Character>().OnDeath();
+        };
 
         [Fact]
         public void The_notice_board_is_placed_shows_its_hover_talks_on_use_and_is_removed()
