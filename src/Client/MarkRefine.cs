@@ -49,9 +49,9 @@ namespace QuestMod.Quests.Client
 
                 string r = raw();
                 string c = counted();
-                // An empty text sets the verdict to false but keeps the stored texts, so the next
-                // non-empty pair is compared against the older ones.
-                if (string.IsNullOrEmpty(r) || string.IsNullOrEmpty(c)) return _verdict = false;
+                // An empty text sets the verdict to false and drops the stored texts, so the next
+                // non-empty pair is judged afresh.
+                if (string.IsNullOrEmpty(r) || string.IsNullOrEmpty(c)) { _raw = null; _counted = null; return _verdict = false; }
 
                 // Judge runs only when a text differs from the stored one; otherwise the memo
                 // answers.
