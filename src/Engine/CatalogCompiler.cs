@@ -349,7 +349,7 @@ namespace QuestMod.Quests.Engine
                     q.ChainIndex = index;
                     // For example, a first step with its own requirement R and a chain gate G ends
                     // up requiring All(G, R).
-                    if (index == 0) q.Requires = AllOf(gate, q.Requires, q.Pos);
+                    if (prev == null) q.Requires = AllOf(gate, q.Requires, q.Pos);
                     if (prev != null)
                     {
                         var need = new RequirementDef { Kind = RequirementKind.Completed, Names = new List<string> { prev.Id }, Pos = q.Pos };

@@ -22,6 +22,13 @@ namespace QuestMod.Tests
                          "\"objectives\":[{\"kill\":{\"creature\":\"Boar\",\"count\":3}}],\"rewards\":[{\"coins\":5}]}]}");
             Assert.Equal(0, r.Diagnostics.Errors);
             Assert.NotNull(r.Catalog.Find("boars"));
+
+            // A chain whose first step can't be read still gates the first step that can.
+            r = Load("{\"givers\":{\"smith\":{\"name\":\"Smith\"}},\"chains\":[{\"chain\":\"hunt\",\"giver\":\"smith\",\"requires\":{\"completed\":[\"boars\"]}," +
+                     "\"steps\":[5,{\"id\":\"hunt2\",\"title\":\"Hunt\",\"objectives\":[{\"kill\":{\"creature\":\"Boar\",\"count\":1}}]}]}]}");
+            var gate = new System.Collections.Generic.List<string>();
+            r.Catalog.Find("hunt2").Requires.CollectQuestDependencies(gate);
+            Assert.Equal(new[] { "boars" }, gate);
         }
 
         [Fact]
