@@ -76,6 +76,8 @@ namespace QuestMod.Quests.Engine
                     int use = Math.Min(s.Stack, left);
                     s.Stack -= use; left -= use; sim[i] = s;
                 }
+                if (left > 0)
+                    return new PackFit { MissingName = t.Name, Have = t.Count - left, Need = t.Count };
                 // Emptied stacks are dropped so they count as neither stock nor used slots.
                 sim.RemoveAll(s => s.Stack <= 0);
             }
