@@ -48,7 +48,7 @@ namespace QuestMod.Quests.Engine
             // A missing or empty folder yields no sources rather than an error.
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return result;
             var files = new List<string>();
-            foreach (string f in Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories))
+            foreach (string f in Directory.GetFiles(Path.GetFullPath(folder), "*.json", SearchOption.AllDirectories))
                 if (f.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) files.Add(f);
             // Ordinal sorting gives the same order on every machine and culture.
             files.Sort(StringComparer.Ordinal);
