@@ -235,8 +235,8 @@ namespace QuestMod.Quests.Engine
                     string aside = Path + ".world-" + s.WorldUid.ToString(CultureInfo.InvariantCulture);
                     try
                     {
-                        // An earlier file of that world under the same name is replaced.
-                        if (File.Exists(aside)) File.Delete(aside);
+                        // An earlier file of that world under the same name is kept, and this one gets a timed name.
+                        if (File.Exists(aside)) aside += "-" + now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                         // This moves whichever candidate matched, main file or backup, and the
                         // loop ends without trying the others.
                         File.Move(f, aside);

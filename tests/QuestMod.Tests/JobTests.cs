@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using QuestMod.Quests;
+using QuestMod.Quests.Engine;
 using QuestMod.Quests.Server;
 using UnityEngine;
 using Xunit;
@@ -149,6 +150,15 @@ namespace QuestMod.Tests
             Start(world, AtTheSmith(Do(() => QuestSources.Server.Accept("boars")), "quest_check"));
             string said = Start(world, "quest_check");
             Assert.Contains("boars  [active]", said);
+
+            // Another world's file, met again from its older backup, is moved aside beside the first one.
+            string path = Path.Combine(world, "other.json");
+            var now = DateTime.UtcNow;
+            StoreFile.Open(path, "a", 1, now).Save(now, out _);
+            File.Copy(path, path + ".bak");
+            StoreFile.Open(path, "b", 2, now);
+            StoreFile.Open(path, "b", 2, now);
+            Assert.Equal(2, Directory.GetFiles(world, "other.json.world-1*").Length);
         }
 
         [Fact]
