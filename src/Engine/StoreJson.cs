@@ -296,7 +296,16 @@ namespace QuestMod.Quests.Engine
 
             // A missing or null "format" reads as 0 and is rejected. A number above 1 raises
             // StoreTooNewException, so a newer store is refused instead of being read in part.
-            int format = Int(root, "format", 0);
+            int format;
+            try
+            {
+                format = Int(root, "format", 0);
+            }
+            catch (Exception e) when (e is InvalidCastException || e is ArgumentException
+                || e is FormatException)
+            {
+                throw new StoreFormatException($"the store's 'format' is not a number: {e.Message}", e);
+            }
             if (format > 1)
             {
                 throw new StoreTooNewException(format);
