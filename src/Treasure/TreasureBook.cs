@@ -573,7 +573,7 @@ namespace QuestMod.Quests.Treasure
                 }
                 else if (chain != null)  // the map item does not exist; do not issue the map
                 {
-                    Revoke(chain.Id);
+                    if (Revoke(chain.Id)) Unqueue(chain);
                     chain = null;
                 }
             }
@@ -586,7 +586,7 @@ namespace QuestMod.Quests.Treasure
             if (!delivered)
             {
                 // Revoking the chain map means a refused delivery leaves no stray map behind.
-                if (chain != null) Revoke(chain.Id);
+                if (chain != null && Revoke(chain.Id)) Unqueue(chain);
                 r.Status = OpenStatus.NotDelivered;
                 r.Key = "qst_tr_busy";
                 return r;
@@ -604,6 +604,20 @@ namespace QuestMod.Quests.Treasure
             r.Loot = items;
             r.Chain = chain;
             return r;
+        }
+
+        // Takes one issue timestamp of this map back out of its holder's issue window.
+        private void Unqueue(MapRecord map)
+        {
+            if (map.Holder == null || !_issued.TryGetValue(map.Holder, out var window)) return;
+            var keep = new Queue<double>();
+            bool dropped = false;
+            foreach (var t in window)
+            {
+                if (!dropped && t == map.IssuedAt) { dropped = true; continue; }
+                keep.Enqueue(t);
+            }
+            _issued[map.Holder] = keep;
         }
 
         // ---- lifetimes ---------------------------------------------------------------
@@ -688,10 +702,10 @@ namespace QuestMod.Quests.Treasure
                 try { _world.RemoveChest(c); } catch (Exception) { }
                 removed++;
             }
+            if (_chests.Count > 0) Revision++;
             _chests.Clear();
             // Digs are dropped too, since the chests they might be blocked by are gone.
             _digs.Clear();
-            if (removed > 0) Revision++;
             return removed;
         }
 
