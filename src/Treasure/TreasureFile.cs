@@ -252,11 +252,11 @@ namespace QuestMod.Quests.Treasure
                 // A uid of 0 on either side cannot be checked.
                 if (wu != 0 && worldUid != 0 && wu != worldUid)
                 {
-                    // The copy from the other world is renamed to .world-<uid>, replacing any
-                    // earlier file of that name; Loaded stays empty and saving stays on, so the
-                    // next save starts this world's file.
+                    // The copy from the other world is renamed to .world-<uid>, or with a timed
+                    // name when an earlier file of that world has it; Loaded stays empty and saving
+                    // stays on, so the next save starts this world's file.
                     var moved = Path + ".world-" + wu.ToString(CultureInfo.InvariantCulture);
-                    try { if (File.Exists(moved)) File.Delete(moved); File.Move(f, moved); }
+                    try { if (File.Exists(moved)) moved += "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture); File.Move(f, moved); }
                     catch (Exception e) { GoReadOnly("the treasure file belongs to another world (uid " + wu + ") and could not be moved aside: " + e.Message); return; }
                     Messages.Add($"the treasure file was written for another world called '{w}' (uid {wu}); it was moved to {System.IO.Path.GetFileName(moved)} and an empty one starts");
                     return;
