@@ -140,7 +140,7 @@ namespace QuestMod.Quests.Engine
         /// source line; other containers keep the reader's position.
         internal SourcePos Pos(JToken node)
         {
-            IJsonLineInfo info = node as IJsonLineInfo;
+            IJsonLineInfo info = node;
             // A node without line info gets position 0:0.
             if (info == null || !info.HasLineInfo()) return new SourcePos(File, 0, 0);
             int line = info.LineNumber;

@@ -142,7 +142,7 @@ namespace QuestMod.Quests.Server
                     // Only the exact, case-sensitive prefab name "Coins" counts. A negative count
                     // adds nothing, and the sum is clamped at int.MaxValue instead of wrapping.
                     if (r.Prefab == "Coins")
-                        coins = (int)Math.Min((long)int.MaxValue, (long)coins + Math.Max(0, r.Count));
+                        coins = (int)Math.Min(int.MaxValue, (long)coins + Math.Max(0, r.Count));
                     else diags.Error(r.Pos.IsKnown ? r.Pos : q.Pos, q.Id, who
                         + "a registered quest may pay coins only, not '" + r.Prefab
                         + "': its mod gives anything else itself when the quest is completed");

@@ -406,7 +406,7 @@ namespace QuestMod.Quests.Server
         /// </summary>
         private static int Line(JToken t)
         {
-            IJsonLineInfo li = t as IJsonLineInfo;
+            IJsonLineInfo li = t;
             return li != null && li.HasLineInfo() ? li.LineNumber : 0;
         }
 

@@ -320,8 +320,8 @@ namespace QuestMod.UI
             // the cap is never below 200: 800 on a 640-wide screen gives 640.
             Vector2 size = _designSize != null ? _designSize() : new Vector2(480f, 420f);
             return new Vector2(
-                Mathf.Min(size.x, Mathf.Max(200f, (float)Screen.width)),
-                Mathf.Min(size.y, Mathf.Max(200f, (float)Screen.height)));
+                Mathf.Min(size.x, Mathf.Max(200f, Screen.width)),
+                Mathf.Min(size.y, Mathf.Max(200f, Screen.height)));
         }
 
         float Saved(ConfigEntry<float> entry, float screen, float size)
