@@ -254,14 +254,14 @@ namespace QuestMod
             // contents, so an equal language held in a new string still skips the lookup.
             if (ReferenceEquals(_wordsFor, now) || _wordsFor == now) return;
             _wordsFor = now;
-            Hover[1] = QText.L("qst_giver_hover_offer");
-            Hover[2] = QText.L("qst_giver_hover_ready");
-            Hover[3] = QText.L("qst_giver_hover_progress");
-            Hover[4] = QText.L("qst_giver_hover_talk");
-            Verbs[1] = QText.L("qst_giver_verb_quests");
-            Verbs[2] = QText.L("qst_giver_verb_handin");
-            Verbs[3] = Verbs[1];        // same as Offer
-            Verbs[4] = Verbs[1];        // same as Offer
+            Hover[GiverKind.Offer] = QText.L("qst_giver_hover_offer");
+            Hover[GiverKind.Ready] = QText.L("qst_giver_hover_ready");
+            Hover[GiverKind.Progress] = QText.L("qst_giver_hover_progress");
+            Hover[GiverKind.Talk] = QText.L("qst_giver_hover_talk");
+            Verbs[GiverKind.Offer] = QText.L("qst_giver_verb_quests");
+            Verbs[GiverKind.Ready] = QText.L("qst_giver_verb_handin");
+            Verbs[GiverKind.Progress] = Verbs[GiverKind.Offer];
+            Verbs[GiverKind.Talk] = Verbs[GiverKind.Offer];
         }
 
         /// <summary>The hover text for a giver in the active language. Null where the giver has

@@ -21,11 +21,11 @@ internal static class GiverKind
     {
         switch (kind)
         {
-            case Offer: return 1;
+            case Offer: return QuestingQuestAPI.MarkOffer;
             case Ready:
-            case Talk: return 2;
-            case Progress: return 3;
-            default: return 0;
+            case Talk: return QuestingQuestAPI.MarkReady;
+            case Progress: return QuestingQuestAPI.MarkInProgress;
+            default: return QuestingQuestAPI.MarkNone;
         }
     }
 

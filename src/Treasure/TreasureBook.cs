@@ -335,7 +335,7 @@ namespace QuestMod.Quests.Treasure
             var r = new ReadResult();
             if (!Settings.Enabled) { r.Key = "qst_tr_off"; return r; }
             // Levels outside 0 to 6 are answered like a player with no map at all.
-            if (string.IsNullOrEmpty(player) || level < 0 || level > 6)
+            if (string.IsNullOrEmpty(player) || level < 0 || level > TreasureRules.MaxLevel)
             {
                 r.Key = "qst_tr_blank";
                 return r;
@@ -749,7 +749,7 @@ namespace QuestMod.Quests.Treasure
                 "{0} map(s) recorded, {1} dug, {2} still to dig ({3} never read); {4} chest record(s); serial {5}",
                 _maps.Count, dug, _maps.Count - dug, unread, _chests.Count, Serial);
             // One line per level 0 to 6, the same range Read accepts.
-            for (int l = 0; l <= 6; l++)
+            for (int l = 0; l <= TreasureRules.MaxLevel; l++)
             {
                 int made = 0, digd = 0;
                 foreach (var m in _maps.Values)
