@@ -51,7 +51,7 @@ namespace QuestMod.Quests.Client
                 string c = counted();
                 // An empty text sets the verdict to false and drops the stored texts, so the next
                 // non-empty pair is judged afresh.
-                if (string.IsNullOrEmpty(r) || string.IsNullOrEmpty(c)) { _raw = null; _counted = null; return _verdict = false; }
+                if (string.IsNullOrEmpty(r) || string.IsNullOrEmpty(c)) { Clear(); return false; }
 
                 // Judge runs only when a text differs from the stored one; otherwise the memo
                 // answers.
